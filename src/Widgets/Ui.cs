@@ -33,8 +33,9 @@ public static class Ui
     private static Style? _slimScrollBar;
 
     /// <summary>A themed text block. Sized and brushed by token so it tracks a theme edit without a rebuild.</summary>
+    /// <param name="tabular">Gives every digit the same width, so changing figures don't shift.</param>
     public static TextBlock Text(string text = "", string size = "FontBody", string brush = "Text",
-        FontWeight? weight = null, bool display = false)
+        FontWeight? weight = null, bool display = false, bool tabular = false)
     {
         // Single lines are trimmed with an ellipsis by default. Placeholder turns this off because
         // it wraps instead.
@@ -45,6 +46,7 @@ public static class Ui
         block.SetResourceReference(TextBlock.ForegroundProperty, brush);
         // Only display text swaps the font family. All other text keeps the family it inherits.
         if (display) block.SetResourceReference(TextBlock.FontFamilyProperty, "DisplayFont");
+        if (tabular) Typography.SetNumeralAlignment(block, FontNumeralAlignment.Tabular);
         return block;
     }
 
@@ -214,7 +216,7 @@ public static class Ui
     }
 
     /// <summary>A soft, centered, wrapping empty-state text.</summary>
-    public static TextBlock Placeholder(string text)
+    public static TextBlock Placeholder(string text = "")
     {
         // Trimming is switched off because wrapping replaces it. Otherwise a long message could be
         // cut short instead of flowing onto new lines.

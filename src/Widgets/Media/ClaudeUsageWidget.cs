@@ -63,9 +63,9 @@ namespace NestDock.Widgets.Media
             _sessions = Ui.Text("", "FontSmall", TextRole.SubText);
             _sessionDot = Ui.Glyph("\uEA3B", 8, TextRole.Faint);
 
-            _today = Ui.Text("", "FontLarge", TextRole.Text, FontWeights.SemiBold, mono: true);
+            _today = Ui.Text("", "FontLarge", TextRole.Text, FontWeights.SemiBold, tabular: true);
             _cache = Ui.Text("", "FontSmall", TextRole.SubText);
-            _window = Ui.Text("", "FontLarge", TextRole.Text, FontWeights.SemiBold, mono: true);
+            _window = Ui.Text("", "FontLarge", TextRole.Text, FontWeights.SemiBold, tabular: true);
             _reset = Ui.Text("", "FontSmall", TextRole.SubText);
             _windowBar = Ui.Bar(0, 3, TextRole.Accent);
             _todayBar = Ui.Bar(0, 3, TextRole.Accent);
