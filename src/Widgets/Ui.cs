@@ -46,7 +46,7 @@ public static class Ui
         block.SetResourceReference(TextBlock.ForegroundProperty, brush);
         // Only display text swaps the font family. All other text keeps the family it inherits.
         if (display) block.SetResourceReference(TextBlock.FontFamilyProperty, "DisplayFont");
-        if (tabular) Typography.SetNumeralAlignment(block, FontNumeralAlignment.Tabular);
+        if (tabular) System.Windows.Documents.Typography.SetNumeralAlignment(block, FontNumeralAlignment.Tabular);
         return block;
     }
 

@@ -127,7 +127,7 @@ public sealed class NewsWidget : Widget
     /// </summary>
     private bool Rotating => Context.Get("display", "List") == "Rotate";
 
-    public override IEnumerable<(string Label, Action Action)> MenuItems =>
+    public override IEnumerable<(string Label, Action Invoke)> MenuItems =>
     [
         ("Refresh news", () => _service?.Refresh()),
     ];

@@ -84,7 +84,7 @@ public sealed class QuickLinksWidget : Widget
         new SettingField("labels", "Show names", FieldKind.Toggle, "true"),
     ];
 
-    public override IEnumerable<(string Label, Action Action)> MenuItems =>
+    public override IEnumerable<(string Label, Action Invoke)> MenuItems =>
     [
         ("Add link…", ShowAdd),
     ];

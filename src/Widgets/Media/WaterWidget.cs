@@ -15,7 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using NestDock.Services;
-using NestDock.Ui.Controls;
 
 namespace NestDock.Widgets.Media;
 
@@ -95,7 +94,7 @@ public sealed class WaterWidget : Widget
         new("until", "Remind until", FieldKind.Time, "22:00")
     ];
 
-    public override IEnumerable<(string Label, Action Run)> MenuItems => [("Reset today's count", ResetToday)];
+    public override IEnumerable<(string Label, Action Invoke)> MenuItems => [("Reset today's count", ResetToday)];
 
     public override void Start()
     {

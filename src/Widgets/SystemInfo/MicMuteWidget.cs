@@ -76,7 +76,7 @@ public sealed class MicMuteWidget : Widget
 
     public override void SettingsChanged() => Show(_last);
 
-    public override IEnumerable<(string Label, Action Action)> MenuItems =>
+    public override IEnumerable<(string Label, Action Invoke)> MenuItems =>
     [
         ("Sound settings", () => Open("ms-settings:sound")),
     ];

@@ -34,7 +34,7 @@ public sealed class MixerWidget : Widget
     /// Both entries go through Open, which launches through the shell, so a settings URI works as
     /// well as an executable name.
     /// </summary>
-    public override IEnumerable<(string Label, Action Run)> MenuItems => new (string, Action)[]
+    public override IEnumerable<(string Label, Action Invoke)> MenuItems => new (string, Action)[]
     {
         ("Sound settings", () => Open("ms-settings:sound")),
         ("Open the classic mixer", () => Open("sndvol.exe"))

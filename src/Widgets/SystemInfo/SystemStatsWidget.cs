@@ -6,6 +6,7 @@
  * which rows and charts are visible. Each Row owns its chart scaling and the load-based colour of
  * its reading.
  */
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using NestDock.Services;

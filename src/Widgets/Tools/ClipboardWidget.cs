@@ -8,6 +8,11 @@
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using NestDock.Services;
 
@@ -151,7 +156,7 @@ public sealed class ClipboardWidget : Widget
 
     public override void SettingsChanged() => Rebuild();
 
-    public override IEnumerable<(string Header, Action? Click)> MenuItems
+    public override IEnumerable<(string Label, Action? Invoke)> MenuItems
     {
         get
         {

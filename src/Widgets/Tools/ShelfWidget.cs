@@ -103,7 +103,7 @@ public sealed class ShelfWidget : global::NestDock.Widgets.Widget
         },
     ];
 
-    public override IEnumerable<(string Label, Action Run)> MenuItems
+    public override IEnumerable<(string Label, Action Invoke)> MenuItems
     {
         get
         {
