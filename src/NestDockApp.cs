@@ -547,7 +547,7 @@ internal sealed class NestDockApp : IWidgetHost
         if (info is null)
             return null;
         // The screen under the drop point, or under the cursor when the widget wasn't dropped.
-        var monitor = at is { } p ? MonitorAt(p.X, p.Y) : MonitorAt(Desktop.Cursor.X, Desktop.Cursor.Y);
+        var monitor = at is { } p ? MonitorAt(p.X, p.Y) : MonitorAt(Desktop.Cursor.x, Desktop.Cursor.y);
         var model = new WidgetModel { Kind = kind, Monitor = monitor.Key, Width = info.Meta.Width, Height = info.Meta.Height };
         // Only the drop point is passed as near. A widget added from the cursor position gets a
         // free spot anywhere on that screen.

@@ -43,7 +43,7 @@ internal static class Program
                              .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
                     if (Directory.Exists(dir))
                         foreach (var lib in Directory.EnumerateFiles(dir, "*_cor3.dll"))
-                            NativeLibrary.TryLoad(lib, out _);
+                            NativeLibrary.TryLoad(lib, out nint _);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -202,7 +202,7 @@ internal static class Program
             {
                 mutex.Dispose();
                 new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown };
-                SetupWindow.Ask(startup: true);
+                SetupWindow.Ask(update: true);
                 return 0;
             }
             // A bare relaunch is sent as "--edit", so the running copy receives a request instead
@@ -251,7 +251,7 @@ internal static class Program
             // The setup window is given ReleaseMutex so it can free the mutex before starting the
             // installed copy, which can then become the first instance. Every choice but Portable
             // ends this run.
-            if (SetupWindow.Ask(startup: false, beforeStartup: mutex.ReleaseMutex)
+            if (SetupWindow.Ask(update: false, beforeInstall: mutex.ReleaseMutex)
                     != SetupWindow.Choice.Portable)
                 return 0;
         }

@@ -175,6 +175,9 @@ internal sealed class WidgetWindow : Window
     /// <summary>Where the widget stands in, in widget units, while its own display is missing.</summary>
     private (double X, double Y)? _standIn;
 
+    /// <summary>Whether the widget is standing in on another display because its own is missing.</summary>
+    public bool StandingIn => _standIn is not null;
+
     /// <summary>Where the window is on the desktop, with the off-screen shift undone.</summary>
     public PixelRect PlacedRect => AppEnv.OffScreen && _hwnd != IntPtr.Zero
         ? ScreenRect.Offset(OffScreenShift, OffScreenShift) : ScreenRect;
@@ -650,7 +653,7 @@ internal sealed class WidgetWindow : Window
         _drag = DragMode.None;
         if (_overlay.IsMouseCaptured) _overlay.ReleaseMouseCapture();
         // Commit gets the place from before the drag.
-        _app.Commit(this, _placeBefore, moved: false);
+        _app.Commit(this, _placeBefore, nudge: false);
         // Refreshes the look, since what is behind the widget may have changed.
         ApplyLook();
     }
