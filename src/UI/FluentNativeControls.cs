@@ -41,7 +41,7 @@ internal static class Form
     /// A full-width settings row with the glyph, then <paramref name="control"/> on
     /// the right and <paramref name="footer"/> below.
     /// </summary>
-    public static SettingCard Card(string glyph, string header, string description, UIElement? control = null, UIElement? footer = null)
+    public static SettingCard Card(string glyph, string header, string? description, UIElement? control = null, UIElement? footer = null)
         => new() { Glyph = glyph, Header = header, Description = description, Content = control, Footer = footer };
 
     /// <summary>
@@ -101,7 +101,7 @@ internal static class Form
     /// </summary>
     public static readonly string[] Swatches = ["#4CC2FF", "#60CDFF", "#7A7CFF", "#B98CFF", "#FF6AC8", "#FF8A65", "#FFB547", "#FFD95A", "#7EE081", "#3DD6B5", "#E6E6E6"];
 
-    public static WrapPanel Colours(string selected, Action<string> changed, string? automatic = "Windows accent")
+    public static WrapPanel Colours(string? selected, Action<string> changed, string? automatic = "Windows accent")
     {
         // Every dot is kept with its value, so Select can repaint all the borders on each click.
         var dots = new List<(Border Dot, string Value)>();
