@@ -4,7 +4,8 @@
  * current place-and-units key under a lock, builds the query, downloads the body and hands it to
  * Parse. Parse reads the current, hourly and daily sections field by field, and turns missing or
  * non-numeric values into zero and drops unreadable times. WeatherCodes maps the numeric codes in
- * a snapshot to a display kind and a label.
+ * a snapshot to a WeatherKind and a label. SetPlace is how the weather widgets hand the service
+ * the place and units from the app settings.
  */
 using System.Globalization;
 using System.Net.Http;
@@ -60,6 +61,9 @@ public sealed class WeatherData
         return ahead;
     }
 }
+
+/// <summary>The few kinds of weather an icon is drawn for.</summary>
+public enum WeatherKind { Clear, PartlyCloudy, Cloudy, Fog, Drizzle, Rain, Showers, Snow, Thunderstorm }
 
 public static class WeatherCodes
 {
@@ -130,6 +134,13 @@ public sealed class WeatherService : PolledService<WeatherData>
     /// Polls every 3 seconds while no place is set, so a newly chosen place is picked up quickly.
     /// It polls every minute while LastError is set and every 15 minutes otherwise.
     /// </summary>
+    /// <summary>Sets the place and units to ask for; a change fetches at once.</summary>
+    public void SetPlace(double latitude, double longitude, bool fahrenheit)
+    {
+        lock (_gate) { if (_key == (latitude, longitude, fahrenheit)) return; _key = (latitude, longitude, fahrenheit); }
+        Refresh();
+    }
+
     protected override TimeSpan Interval => _key is null ? TimeSpan.FromSeconds(3) : LastError is null ? TimeSpan.FromMinutes(15) : TimeSpan.FromMinutes(1);
 
     protected override async Task<WeatherData?> FetchAsync(CancellationToken cancel)
@@ -157,7 +168,7 @@ public sealed class WeatherService : PolledService<WeatherData>
     /// Only "current" is required, since GetProperty throws if it is missing. "hourly" and "daily"
     /// are optional and leave empty lists.
     /// </summary>
-    private static WeatherData? Parse(string json, double lat, double lon, bool fahrenheit)
+    internal static WeatherData? Parse(string json, double lat, double lon, bool fahrenheit)
     {
         using JsonDocument doc = JsonDocument.Parse(json);
         JsonElement root = doc.RootElement;

@@ -53,7 +53,7 @@ public sealed class WaterWidget : Widget
         header.Children.Add(_percent);
 
         _undo = Ui.IconButton("\uE738", Undo, "Take one glass off", 32, 13, "Text");
-        var add = Ui.PillButton("+1 glass", Add, icon: "\uE710", primary: true);
+        var add = Ui.PillButton("+1 glass", Add, glyph: "\uE710", accent: true);
         add.HorizontalAlignment = HorizontalAlignment.Stretch;
 
         var actions = new Grid { Margin = new Thickness(0, 8, 0, 0) };
