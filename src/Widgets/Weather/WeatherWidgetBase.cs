@@ -68,10 +68,12 @@ public abstract class WeatherWidgetBase : Widget
         var hasPlace = s.Latitude is not null && s.Longitude is not null;
         _noPlace.Visibility = hasPlace ? Visibility.Collapsed : Visibility.Visible;
         if (_body is not null) _body.Visibility = hasPlace ? Visibility.Visible : Visibility.Collapsed;
-        if (!hasPlace) return;
-        // The service fetches at once only when the place or the units changed.
-        WeatherService.Shared.SetPlace(s.Latitude!.Value, s.Longitude!.Value, s.Fahrenheit);
-        Update();
+        if (s.Latitude is double lat && s.Longitude is double lon)
+        {
+            // The service fetches at once only when the place or the units changed.
+            WeatherService.Shared.SetPlace(lat, lon, s.Fahrenheit);
+            Update();
+        }
     }
 
     private void Update()
