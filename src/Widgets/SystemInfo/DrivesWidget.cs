@@ -127,7 +127,7 @@ public sealed class DrivesWidget : Widget
         stack.Children.Add(bar);
         if (mode != "Hidden") stack.Children.Add(info);
 
-        var card = Ui.Tile(stack, 10, new Thickness(11, 8, 11, 8), clickable: true)!;
+        var card = Ui.Tile(stack, 10, new Thickness(11, 8, 11, 8), hover: true)!;
         card.Margin = new Thickness(0, 0, 0, 6);
         card.Cursor = Cursors.Hand;
         card.ToolTip = "Open " + d.Letter + " in Explorer";
