@@ -77,8 +77,8 @@ internal static class Licence
 
     /// <summary>
     /// Reads the stored licence from the data folder. With no readable file the trial counts from
-    /// when the data folder was made, so deleting the file or starting a scratch folder again does
-    /// not start a fresh trial. With persist off nothing is written.
+    /// when the data folder was made, so neither deleting the file nor a run that persists nothing
+    /// starts the trial afresh in the same folder. With persist off nothing is written.
     /// </summary>
     public static void Init(string dataFolder, bool persist)
     {

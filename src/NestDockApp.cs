@@ -1397,7 +1397,7 @@ internal sealed class NestDockApp : IWidgetHost
         if (!Licence.HasPayPage)
             return;
         Launch(Licence.BuyLink(), "Couldn't open the payment page. Open https://pages.razorpay.com/pl_PAYMENT_PAGE_ID/view" +
-            " in your browser, or pay by UPI example.payee@ybl and message us.");
+            " in your browser, or pay by UPI payments@upi.example and message us.");
     }
 
     /// <summary>Opens an email or a WhatsApp message, which is how licence keys and problems are asked for.</summary>
@@ -1406,7 +1406,7 @@ internal sealed class NestDockApp : IWidgetHost
         // Builds the link for the chosen channel; a failure to open it shows the fallback text.
         var link = Licence.ContactLink(whatsApp);
         Launch(link, $"Couldn't open {(whatsApp ? "WhatsApp" : "your email")}. Write to " +
-            (whatsApp ? "WhatsApp 00000 00000" : "support@nestdock.example") + " instead.");
+            (whatsApp ? "WhatsApp 90000 00000" : "support@nestdock.example") + " instead.");
     }
 
     /// <summary>
