@@ -106,7 +106,7 @@ internal static class Form
         // Every dot is kept with its value, so Select can repaint all the borders on each click.
         var dots = new List<(Border Dot, string Value)>();
         var panel = new WrapPanel { MaxWidth = 460, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-        void Select(string value)
+        void Select(string? value)
         {
             // Values match regardless of case, so a selected '#4cc2ff' highlights the '#4CC2FF'
             // swatch. Every other dot gets a transparent border of the same thickness, so the

@@ -95,10 +95,8 @@ sealed class WidgetSettingsWindow : Window
             TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4)
         });
 
-        // A widget whose Fields throws still gets its look cards; the failure is logged.
-        IReadOnlyList<SettingField> fields;
-        try { fields = Widget.Fields; }
-        catch (Exception ex) { Log.Write("fields " + _window.Model.Kind, ex); fields = []; }
+        // A widget without options of its own shows only the look cards.
+        var fields = Widget.Fields;
         if (fields.Count > 0)
         {
             body.Children.Add(Form.Section("Settings"));
