@@ -141,8 +141,9 @@ internal static class Menus
         // is checked when no theme of its own is set.
         theme.Add("Same as the other widgets", () => SetTheme(app, window, null), isChecked: own is null);
         theme.Separator();
-        // Any enum value other than Glass, Dark and Light is labelled 'No card'.
-        foreach (WidgetTheme option in Enum.GetValues<WidgetTheme>())
+        // Any enum value other than Glass, Dark and Light is labelled 'No card'. Auto names the
+        // same value as Glass, so Distinct keeps Glass to one entry.
+        foreach (WidgetTheme option in Enum.GetValues<WidgetTheme>().Distinct())
             theme.Add(option switch { WidgetTheme.Glass => "Glass", WidgetTheme.Dark => "Dark card", WidgetTheme.Light => "Light card", _ => "No card" },
                 () => SetTheme(app, window, option), isChecked: own == option);
         menu.Sub("Look", theme);
