@@ -406,6 +406,50 @@ public sealed class NowPlayingWidget : Widget
         /// </summary>
         static readonly Brush LightSoft = new SolidColorBrush(Color.FromArgb(200, 255, 255, 255));
 
+        public CompactView()
+        {
+            ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+            ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
+            ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+
+            // The glyph takes the image's place and size when there is no art to show.
+            _artGlyph.Width = _image.Width;
+            _artGlyph.Margin = _image.Margin;
+            _artGlyph.TextAlignment = TextAlignment.Center;
+            Children.Add(_artGlyph);
+            Children.Add(_image);
+
+            StackPanel text = new() { VerticalAlignment = VerticalAlignment.Center };
+            text.Children.Add(_title);
+            text.Children.Add(_artist);
+            Grid.SetColumn(text, 1);
+            Children.Add(text);
+
+            _prev = Ui.IconButton(Prev, Services.MediaService.Shared.Previous, "Previous", 28, 11, "Text");
+            _next = Ui.IconButton(Next, Services.MediaService.Shared.Next, "Next", 28, 11, "Text");
+            _play = Ui.IconButton(Play, Services.MediaService.Shared.PlayPause, "Play / pause", 30, 13, "Text");
+            // As in the wide view, Apply switches the glyph through _playGlyph's Text.
+            _play.Content = _playGlyph;
+            StackPanel transport = new()
+            {
+                Orientation = System.Windows.Controls.Orientation.Horizontal,
+                VerticalAlignment = VerticalAlignment.Center, Margin = new(6, 0, 0, 0),
+            };
+            transport.Children.Add(_prev);
+            transport.Children.Add(_play);
+            transport.Children.Add(_next);
+            Grid.SetColumn(transport, 2);
+            Children.Add(transport);
+
+            // The track spans the row under everything: a faint rail with the bright fill on it.
+            _track.Children.Add(new Border { Background = LightSoft, Opacity = .25, CornerRadius = new(2) });
+            _fill.Background = Light;
+            _track.Children.Add(_fill);
+            _track.SizeChanged += OnTrackSizeChanged;
+            Grid.SetColumnSpan(_track, 3);
+            Children.Add(_track);
+        }
+
         public void Apply(Services.MediaInfo info)
         {
             _title.Text = info.Title.Length > 0 ? info.Title : "Unknown title";

@@ -357,7 +357,7 @@ public sealed class MixerWidget : Widget
         var muted = !_masterMuted;
         _ = Task.Run(() =>
         {
-            try { CoreAudio.SetEndpointMute(defaultCommunications: false, muted); }
+            try { CoreAudio.SetEndpointMute(capture: false, muted); }
             catch (Exception ex) { Log.Write("mixer mute", ex); }
             // The glyph is corrected only by this refresh, which runs even if the mute failed, and
             // which is dropped if a read is already in flight.

@@ -66,7 +66,7 @@ internal sealed class RoundButton : Button
         set => _glyph.Text = value;
     }
 
-    public void Look(string fillBrush, double fillOpacity, string glyphBrush, string? ringBrush)
+    public void Look(string fillBrush, double fillOpacity, string glyphBrush, string? ringBrush = null)
     {
         _fill.SetResourceReference(Shape.FillProperty, fillBrush);
         _fill.Opacity = fillOpacity;
