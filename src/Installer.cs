@@ -25,7 +25,9 @@ namespace NestDock;
 /// </summary>
 internal static class Installer
 {
+    /// <summary>The installed exe keeps this name whatever the setup copy was called.</summary>
     private const string ExeName = "NestDock.exe";
+    /// <summary>The entry Settings › Apps lists, under HKCU or HKLM.</summary>
     private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\NestDock";
 
     /// <summary>What each step does, in the order Install runs them; SetupWindow weighs them with
@@ -68,15 +70,19 @@ internal static class Installer
     /// <summary>The exe the last Install wrote, so Launch starts that one.</summary>
     private static string? _installedExe;
 
+    /// <summary>Program Files\NestDock for all users, %LOCALAPPDATA%\Programs\NestDock for one.</summary>
     private static string Folder(bool allUsers) => allUsers
         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "NestDock")
         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "NestDock");
 
+    /// <summary>The installed exe's path for that kind of install.</summary>
     private static string Exe(bool allUsers) => Path.Combine(Folder(allUsers), ExeName);
 
+    /// <summary>The shortcut in the user's or the common Start menu.</summary>
     private static string Shortcut(bool allUsers) => Path.Combine(Environment.GetFolderPath(allUsers
         ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs), "NestDock.lnk");
 
+    /// <summary>Where the uninstall entry goes: HKLM for all users, HKCU for one.</summary>
     private static RegistryKey Root(bool allUsers) => allUsers ? Registry.LocalMachine : Registry.CurrentUser;
 
     /// <summary>Whether this process's exe sits directly in the folder.</summary>

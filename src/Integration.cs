@@ -16,6 +16,7 @@ namespace NestDock;
 /// <summary>Start with Windows, the desktop menu entry, and opening folders.</summary>
 internal static class Integration
 {
+    /// <summary>The per-user list of programs started at logon, and NestDock's value in it.</summary>
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string RunValue = "NestDock";
     /// <summary>Verbs under DesktopBackground\Shell appear on the desktop's own right-click menu
