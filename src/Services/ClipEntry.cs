@@ -1,10 +1,14 @@
 /*
- * Holds one clipboard history record; which fields carry its data depends on Kind.
+ * Holds one clipboard history record; which fields carry its data depends on Kind, which ClipKind
+ * names.
  */
 using System;
 using System.Windows.Media.Imaging;
 
 namespace NestDock.Services;
+
+/// <summary>What a clipboard record holds: text (code included, see IsCode) or an image.</summary>
+public enum ClipKind { Text, Image }
 
 /// <summary>One clipboard record; each <see cref="ClipKind"/> keeps its data in its own fields.</summary>
 public sealed class ClipEntry

@@ -99,7 +99,7 @@ public sealed class NewsWidget : Widget
         _rotateContent.Children.Add(info);
         _rotateContent.Children.Add(_rTitle);
         _rotateContent.Children.Add(_rCount);
-        var tile = Ui.Tile(_rotateContent, 12, new Thickness(12, 8, 12, 8), clickable: true);
+        var tile = Ui.Tile(_rotateContent, 12, new Thickness(12, 8, 12, 8), hover: true);
         tile.Cursor = Cursors.Hand;
         tile.MouseLeftButtonUp += (_, _) => OpenCurrent();
         tile.MouseEnter += (_, _) => _hover = true;
@@ -272,7 +272,7 @@ public sealed class NewsWidget : Widget
             var tile = new StackPanel();
             tile.Children.Add(title);
             tile.Children.Add(meta);
-            var border = Ui.Tile(tile, 10, new Thickness(10, 6, 10, 7), clickable: true);
+            var border = Ui.Tile(tile, 10, new Thickness(10, 6, 10, 7), hover: true);
             border.Margin = new Thickness(0, 0, 0, 4);
             border.Cursor = Cursors.Hand;
             border.ToolTip = item.Title;
