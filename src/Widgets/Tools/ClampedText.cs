@@ -1,11 +1,11 @@
 /*
  * Draws a piece of text in at most a set number of lines, ending the last one with an ellipsis, as
  * the clipboard rows and the shelf labels use it. Size and colour are the inherited TextElement
- * values that the callers set by resource reference, registered here so a theme edit re-measures
- * and repaints. Blocks lays the text out as FormattedText for a given width: one wrapping block,
- * or one trimmed block per line when wrapping is off. MeasureOverride sizes the element from those
- * blocks, with Reserve keeping the height of every line, and OnRender lays them out again for the
- * arranged width and draws them one under another.
+ * values that the callers set by resource reference; their own metadata re-measures and repaints
+ * the element when a theme edit changes them. Blocks lays the text out as FormattedText for a
+ * given width: one wrapping block, or one trimmed block per line when wrapping is off.
+ * MeasureOverride sizes the element from those blocks, with Reserve keeping the height of every
+ * line, and OnRender lays them out again for the arranged width and draws them one under another.
  */
 using System.Windows;
 using System.Windows.Documents;
@@ -19,14 +19,6 @@ namespace NestDock.Widgets.Tools;
 /// </summary>
 public sealed class ClampedText : FrameworkElement
 {
-    /// <summary>The inherited font size, re-measured when its resource changes.</summary>
-    private static readonly DependencyProperty FontSizeProperty = TextElement.FontSizeProperty.AddOwner(typeof(ClampedText),
-        new FrameworkPropertyMetadata(SystemFonts.MessageFontSize, FrameworkPropertyMetadataOptions.Inherits | FrameworkPropertyMetadataOptions.AffectsMeasure));
-
-    /// <summary>The inherited text colour, repainted when its resource changes.</summary>
-    private static readonly DependencyProperty ForegroundProperty = TextElement.ForegroundProperty.AddOwner(typeof(ClampedText),
-        new FrameworkPropertyMetadata(SystemColors.ControlTextBrush, FrameworkPropertyMetadataOptions.Inherits | FrameworkPropertyMetadataOptions.AffectsRender));
-
     public string Text { get; set; } = "";
     /// <summary>The most lines shown; the last one that is cut ends in an ellipsis.</summary>
     public int Lines { get; set; } = 1;
@@ -45,7 +37,7 @@ public sealed class ClampedText : FrameworkElement
         get
         {
             var family = Family ?? TextElement.GetFontFamily(this);
-            return (double)GetValue(FontSizeProperty) * (LineFactor > 0 ? LineFactor : family.LineSpacing);
+            return TextElement.GetFontSize(this) * (LineFactor > 0 ? LineFactor : family.LineSpacing);
         }
     }
 
@@ -57,18 +49,16 @@ public sealed class ClampedText : FrameworkElement
     {
         var typeface = new Typeface(Family ?? TextElement.GetFontFamily(this), TextElement.GetFontStyle(this),
             TextElement.GetFontWeight(this), TextElement.GetFontStretch(this));
-        var lines = Math.Max(1, Lines);
-        var parts = TextWrapping == TextWrapping.NoWrap
-            ? Text.Replace("\r", "").Split('\n').Take(lines).ToArray()
-            : [Text];
+        var wrap = TextWrapping != TextWrapping.NoWrap;
+        string[] parts = wrap ? [Text] : Text.Replace("\r", "").Split('\n').Take(Lines).ToArray();
         var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         var blocks = new List<FormattedText>();
         foreach (var part in parts)
         {
             var block = new FormattedText(part, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection,
-                typeface, (double)GetValue(FontSizeProperty), (Brush)GetValue(ForegroundProperty), dpi)
+                typeface, TextElement.GetFontSize(this), TextElement.GetForeground(this), dpi)
             {
-                MaxLineCount = parts.Length == 1 ? lines : 1,
+                MaxLineCount = wrap ? Lines : 1,
                 Trimming = TextTrimming.CharacterEllipsis,
                 TextAlignment = TextAlignment,
                 LineHeight = LineHeight,
@@ -82,11 +72,11 @@ public sealed class ClampedText : FrameworkElement
 
     protected override Size MeasureOverride(Size availableSize)
     {
-        if (availableSize.Width <= 0) return new Size(0, Reserve ? Math.Max(1, Lines) * LineHeight : 0);
+        if (availableSize.Width <= 0) return default;
         var blocks = Blocks(availableSize.Width);
         var width = blocks.Max(b => b.WidthIncludingTrailingWhitespace);
         var height = blocks.Sum(b => b.Height);
-        if (Reserve) height = Math.Max(height, Math.Max(1, Lines) * LineHeight);
+        if (Reserve) height = Math.Max(height, Lines * LineHeight);
         return new Size(Math.Min(width, availableSize.Width), height);
     }
 

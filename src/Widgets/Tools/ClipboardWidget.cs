@@ -156,7 +156,7 @@ public sealed class ClipboardWidget : Widget
 
     public override void SettingsChanged() => Rebuild();
 
-    public override IEnumerable<(string Label, Action? Invoke)> MenuItems
+    public override IEnumerable<(string Label, Action Invoke)> MenuItems
     {
         get
         {
