@@ -170,58 +170,53 @@ public sealed class FeedsTests
     [Fact]
     public void ReadGames_reads_every_library_and_leaves_out_tools_and_unreadable_manifests()
     {
-        var root = Path.Combine(Path.GetTempPath(), "nestdock-steam-" + Guid.NewGuid().ToString("N"));
+        using var folder = new TempFolder();
+        var root = folder.Path;
         var second = Path.Combine(root, "more");
-        try
-        {
-            var apps = Directory.CreateDirectory(Path.Combine(root, "steamapps")).FullName;
-            var moreApps = Directory.CreateDirectory(Path.Combine(second, "steamapps")).FullName;
-            var escaped = second.Replace("\\", "\\\\");
-            File.WriteAllText(Path.Combine(apps, "libraryfolders.vdf"), $$"""
-                // written by the test
-                "libraryfolders"
-                {
-                    "0" { "path" "{{escaped}}" }
-                    "1" "{{escaped}}\\"
-                    "2" "relative\\games"
-                }
-                """);
+        var apps = Directory.CreateDirectory(Path.Combine(root, "steamapps")).FullName;
+        var moreApps = Directory.CreateDirectory(Path.Combine(second, "steamapps")).FullName;
+        var escaped = second.Replace("\\", "\\\\");
+        File.WriteAllText(Path.Combine(apps, "libraryfolders.vdf"), $$"""
+            // written by the test
+            "libraryfolders"
+            {
+                "0" { "path" "{{escaped}}" }
+                "1" "{{escaped}}\\"
+                "2" "relative\\games"
+            }
+            """);
 
-            File.WriteAllText(Path.Combine(apps, "appmanifest_10.acf"), Manifest("10", "zeta Quest"));
-            var cache = Directory.CreateDirectory(Path.Combine(root, "appcache", "librarycache")).FullName;
-            File.WriteAllText(Path.Combine(cache, "10_icon.jpg"), "");
-            File.WriteAllText(Path.Combine(moreApps, "appmanifest_20.acf"), Manifest("20", "Alpha Run", "1030", "Alpha"));
-            var game = Directory.CreateDirectory(Path.Combine(second, "steamapps", "common", "Alpha")).FullName;
-            File.WriteAllText(Path.Combine(game, "Alpha.exe"), "x");
-            File.WriteAllBytes(Path.Combine(game, "Launcher.exe"), new byte[100]);
-            File.WriteAllBytes(Path.Combine(game, "unins000.exe"), new byte[1000]);
+        File.WriteAllText(Path.Combine(apps, "appmanifest_10.acf"), Manifest("10", "zeta Quest"));
+        var cache = Directory.CreateDirectory(Path.Combine(root, "appcache", "librarycache")).FullName;
+        File.WriteAllText(Path.Combine(cache, "10_icon.jpg"), "");
+        File.WriteAllText(Path.Combine(moreApps, "appmanifest_20.acf"), Manifest("20", "Alpha Run", "1030", "Alpha"));
+        var game = Directory.CreateDirectory(Path.Combine(second, "steamapps", "common", "Alpha")).FullName;
+        File.WriteAllText(Path.Combine(game, "Alpha.exe"), "x");
+        File.WriteAllBytes(Path.Combine(game, "Launcher.exe"), new byte[100]);
+        File.WriteAllBytes(Path.Combine(game, "unins000.exe"), new byte[1000]);
 
-            File.WriteAllText(Path.Combine(apps, "appmanifest_228980.acf"), Manifest("228980", "Common Redist"));
-            File.WriteAllText(Path.Combine(apps, "appmanifest_30.acf"), Manifest("30", "Proton 9.0"));
-            File.WriteAllText(Path.Combine(apps, "appmanifest_31.acf"), Manifest("31", "Some Dedicated Server"));
-            File.WriteAllText(Path.Combine(apps, "appmanifest_40.acf"), Manifest("40", "Not Installed", "2"));
-            File.WriteAllText(Path.Combine(apps, "appmanifest_41.acf"), Manifest("41a", "Bad Id"));
-            File.WriteAllText(Path.Combine(apps, "appmanifest_42.acf"), "\"Other\" { }");
-            var locked = Path.Combine(moreApps, "appmanifest_50.acf");
-            File.WriteAllText(locked, Manifest("50", "Locked Game"));
+        File.WriteAllText(Path.Combine(apps, "appmanifest_228980.acf"), Manifest("228980", "Common Redist"));
+        File.WriteAllText(Path.Combine(apps, "appmanifest_30.acf"), Manifest("30", "Proton 9.0"));
+        File.WriteAllText(Path.Combine(apps, "appmanifest_31.acf"), Manifest("31", "Some Dedicated Server"));
+        File.WriteAllText(Path.Combine(apps, "appmanifest_40.acf"), Manifest("40", "Not Installed", "2"));
+        File.WriteAllText(Path.Combine(apps, "appmanifest_41.acf"), Manifest("41a", "Bad Id"));
+        File.WriteAllText(Path.Combine(apps, "appmanifest_42.acf"), "\"Other\" { }");
+        var locked = Path.Combine(moreApps, "appmanifest_50.acf");
+        File.WriteAllText(locked, Manifest("50", "Locked Game"));
 
-            IReadOnlyList<SteamGame> games;
-            using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                games = SteamLibrary.ReadGames(root);
+        IReadOnlyList<SteamGame> games;
+        using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            games = SteamLibrary.ReadGames(root);
 
-            Assert.Equal([("20", "Alpha Run"), ("10", "zeta Quest")], games.Select(g => (g.AppId, g.Name)));
-            Assert.Equal(Path.Combine(game, "Alpha.exe"), games[0].IconPath);
-            Assert.Equal(Path.Combine(cache, "10_icon.jpg"), games[1].IconPath);
-        }
-        finally
-        {
-            Directory.Delete(root, true);
-        }
+        Assert.Equal([("20", "Alpha Run"), ("10", "zeta Quest")], games.Select(g => (g.AppId, g.Name)));
+        Assert.Equal(Path.Combine(game, "Alpha.exe"), games[0].IconPath);
+        Assert.Equal(Path.Combine(cache, "10_icon.jpg"), games[1].IconPath);
     }
 
     [Fact]
     public void ReadGames_of_a_folder_without_libraries_is_empty()
     {
-        Assert.Empty(SteamLibrary.ReadGames(Path.Combine(Path.GetTempPath(), "nestdock-none-" + Guid.NewGuid().ToString("N"))));
+        using var folder = new TempFolder();
+        Assert.Empty(SteamLibrary.ReadGames(folder.Path));
     }
 }
