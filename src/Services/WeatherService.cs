@@ -130,10 +130,6 @@ public sealed class WeatherService : PolledService<WeatherData>
 
     public static WeatherService Shared { get; } = new();
 
-    /// <summary>
-    /// Polls every 3 seconds while no place is set, so a newly chosen place is picked up quickly.
-    /// It polls every minute while LastError is set and every 15 minutes otherwise.
-    /// </summary>
     /// <summary>Sets the place and units to ask for; a change fetches at once.</summary>
     public void SetPlace(double latitude, double longitude, bool fahrenheit)
     {
@@ -141,6 +137,10 @@ public sealed class WeatherService : PolledService<WeatherData>
         Refresh();
     }
 
+    /// <summary>
+    /// Polls every 3 seconds while no place is set, so a newly chosen place is picked up quickly.
+    /// It polls every minute while LastError is set and every 15 minutes otherwise.
+    /// </summary>
     protected override TimeSpan Interval => _key is null ? TimeSpan.FromSeconds(3) : LastError is null ? TimeSpan.FromMinutes(15) : TimeSpan.FromMinutes(1);
 
     protected override async Task<WeatherData?> FetchAsync(CancellationToken cancel)
