@@ -51,11 +51,11 @@ internal static class Installer
     /// NestDock.exe needs the files beside it.
     /// </summary>
     public static bool CanInstall =>
-        !AppEnv.DevBuild && string.IsNullOrEmpty(typeof(Installer).Assembly.Location)
-        && !RunsFrom(Folder(allUsers: false)) && !RunsFrom(Folder(allUsers: true));
+        !AppEnv.DevBuild && string.IsNullOrEmpty(typeof(Installer).Assembly.Location) && !IsInstalled;
 
-    /// <summary>Whether an installed copy exists, for this user or for all users.</summary>
-    public static bool IsInstalled => InstalledExe != null;
+    /// <summary>Whether this process is an installed copy: it runs from the per-user or the
+    /// all-users install folder. InstalledExe tells whether one exists at all.</summary>
+    public static bool IsInstalled => RunsFrom(Folder(allUsers: false)) || RunsFrom(Folder(allUsers: true));
 
     /// <summary>The installed copy's version as AppEnv.Version writes it ("1.2.3"), or null when
     /// nothing is installed or the file carries no version.</summary>
