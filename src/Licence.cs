@@ -78,7 +78,8 @@ internal static class Licence
     /// <summary>
     /// Reads the stored licence from the data folder. With no readable file the trial counts from
     /// when the data folder was made, so neither deleting the file nor a run that persists nothing
-    /// starts the trial afresh in the same folder. With persist off nothing is written.
+    /// starts the trial afresh in the same folder; nor does a start written into the future. With
+    /// persist off nothing is written.
     /// </summary>
     public static void Init(string dataFolder, bool persist)
     {
@@ -94,9 +95,10 @@ internal static class Licence
         {
             Log.Write("licence read", ex);
         }
-        if (stored is null || stored.TrialStart == default)
+        var now = DateTime.UtcNow;
+        // A start later than now is not believed: the trial counts as when none is stored.
+        if (stored is null || stored.TrialStart == default || stored.TrialStart > now)
         {
-            var now = DateTime.UtcNow;
             var made = Directory.Exists(dataFolder) ? Directory.GetCreationTimeUtc(dataFolder) : now;
             _stored = new() { TrialStart = made < now ? made : now, Key = stored?.Key, Revoked = stored?.Revoked ?? [] };
             Save();
