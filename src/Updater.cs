@@ -91,7 +91,8 @@ internal static class Updater
         // Written under another name first, so a broken download never sits where the installer goes.
         var part = path + ".part";
         using (var request = Request(info.Url, key))
-        using (var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
+        // The body is read within the call, so the client's Timeout ends a transfer that stalls.
+        using (var response = await http.SendAsync(request))
         {
             response.EnsureSuccessStatusCode();
             await using var file = File.Create(part);
