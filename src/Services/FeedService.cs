@@ -48,6 +48,10 @@ public sealed class FeedService : PolledService<FeedData>
 
     FeedService(string[] urls) => _urls = urls;
 
+    /// <summary>Makes the Windows code pages that feeds declare, such as windows-1252, available
+    /// to DownloadAsync; .NET offers only the Unicode ones and Latin-1 without this.</summary>
+    static FeedService() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
     public static FeedService For(IEnumerable<string> urls)
     {
         // URLs are trimmed, only http and https are kept, duplicates are dropped ignoring case,

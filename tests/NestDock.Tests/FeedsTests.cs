@@ -1,8 +1,8 @@
 /*
  * Tests the news feed reader and the Steam library reader, the two parts of the news and shelf
  * widgets that run without WPF. Parse gets one RSS, one Atom and one RDF document; the fetch runs
- * the service's own FetchAsync against feeds served from 127.0.0.1; ReadGames reads a library
- * folder written into a temp folder.
+ * the service's own FetchAsync against feeds served from 127.0.0.1 (one in a Windows code page);
+ * ReadGames reads a library folder written into a temp folder.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -86,6 +86,8 @@ public sealed class FeedsTests
     {
         readonly HttpListener _listener = new();
         public readonly Dictionary<string, string> Bodies = [];
+        /// <summary>The charset the answers declare and the encoding their bodies are written in.</summary>
+        public (string Charset, Encoding Encoding) Text = ("utf-8", Encoding.UTF8);
         public string Root { get; }
 
         public FeedServer()
@@ -110,8 +112,8 @@ public sealed class FeedsTests
                 string? body;
                 lock (Bodies) Bodies.TryGetValue(context.Request.Url!.AbsolutePath, out body);
                 context.Response.StatusCode = body is null ? 404 : 200;
-                context.Response.ContentType = "application/xml; charset=utf-8";
-                var bytes = Encoding.UTF8.GetBytes(body ?? "");
+                context.Response.ContentType = "application/xml; charset=" + Text.Charset;
+                var bytes = Text.Encoding.GetBytes(body ?? "");
                 await context.Response.OutputStream.WriteAsync(bytes);
                 context.Response.Close();
             }
@@ -147,6 +149,18 @@ public sealed class FeedsTests
         // With every feed failing the pass throws, which the widget shows as unreachable.
         server.Bodies.Clear();
         await Assert.ThrowsAsync<IOException>(() => Fetch(service));
+    }
+
+    [Fact]
+    public async Task Fetch_reads_a_feed_in_its_declared_windows_code_page()
+    {
+        using var server = new FeedServer();
+        // Latin-1 writes é as the same byte, 0xE9, that windows-1252 reads.
+        server.Text = ("windows-1252", Encoding.Latin1);
+        server.Bodies["/cp"] = "<rss><channel><title>Café</title><item><title>Crème brûlée</title><link>https://example.org/c</link></item></channel></rss>";
+
+        var item = Assert.Single((await Fetch(FeedService.For([server.Root + "cp"])))!.Items);
+        Assert.Equal(("Crème brûlée", "Café"), (item.Title, item.Source));
     }
 
     [Fact]
