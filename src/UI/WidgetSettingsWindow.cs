@@ -1,10 +1,11 @@
 /*
  * Builds one widget's settings window as a scrolling page of cards: a card per field the widget
  * declares in Fields, then the widget's own look. At most one window exists per widget: ShowFor
- * creates it or brings it forward, and CloseAll closes every one when the licence runs out. Each
- * field control writes its value through the widget's WidgetContext, which saves the config, and
- * then tells the widget through SettingsChanged so it re-reads its options. Text boxes write when
- * they lose focus, on Enter and when the window closes, so a widget isn't rebuilt on every key.
+ * creates it or brings it forward, it closes with its widget's window (remove, restore from a
+ * backup), and CloseAll closes every one when the licence runs out. Each field control writes its
+ * value through the widget's WidgetContext, which saves the config, and then tells the widget
+ * through SettingsChanged so it re-reads its options. Text boxes write when they lose focus, on
+ * Enter and when the window closes, so a widget isn't rebuilt on every key.
  * The look cards set the widget's WidgetStyle overrides and redraw its card at once, as a preview.
  */
 using System.Globalization;
@@ -75,6 +76,10 @@ sealed class WidgetSettingsWindow : Window
         Build();
         PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
         Closing += (_, _) => { foreach (var write in _pending) write(); };
+        // Closes with the widget's window, so no later edit goes to a stopped widget.
+        EventHandler widgetClosed = (_, _) => Close();
+        window.Closed += widgetClosed;
+        Closed += (_, _) => window.Closed -= widgetClosed;
     }
 
     Widget Widget => _window.Widget;
