@@ -1,9 +1,11 @@
 /*
- * Gives a first start something to look at: a handful of widgets from the catalog, stacked down
- * the right side of the main display. Add only writes their models into the config; NestDockApp.Start
+ * Gives a first start something to look at: a handful of widgets from the catalog near the top
+ * right of the main display. Add only writes their models into the config; NestDockApp.Start
  * opens and shows them with every other model right after. Each one takes the free spot nearest
  * the work area's top right corner, at its catalog size, kept the configured gap from the ones
- * placed before it. A kind this build doesn't have is left out.
+ * placed before it, so they gather in that corner: with the catalog's sizes the first three stack
+ * down the right side and the fourth sits left of the first, along the top. A kind this build
+ * doesn't have is left out.
  */
 using NestDock.Core;
 using NestDock.Widgets;

@@ -52,8 +52,8 @@ internal sealed class Sparkline : FrameworkElement
         double w = ActualWidth, h = ActualHeight;
         if (_samples.Count < 2 || w <= 0 || h <= 0) return;
 
-        // With no fixed ceiling the peak fills the height; all zeros keep a ceiling of 1 and lie
-        // flat on the bottom.
+        // With no fixed ceiling the peak fills the height; all zeros keep a tiny ceiling (1e-9),
+        // so nothing divides by zero, and lie flat on the bottom.
         var top = Maximum > 0 ? Maximum : Math.Max(_samples.Max(), 1e-9);
         var step = w / (Capacity - 1);
         // The newest sample sits on the right edge, so a short history grows in from the right.
