@@ -275,12 +275,12 @@ internal static class Program
         // until it does.
         CommandPipe.Listen(app.Dispatcher, nestDock.HandleCommand);
 
-        app.Run();
+        var exitCode = app.Run();
         // Reached after the dispatcher stops, whatever the reason, so the desktop is restored on
         // every normal exit.
         running.RestoreDesktop();
         Log.Write("NestDock stopped");
-        return Environment.ExitCode;
+        return exitCode;
     }
 
     /// <summary>Waits until the desktop shell is ready or the limit has passed.</summary>

@@ -64,8 +64,8 @@ internal static class SelfTest
         }
         Log.Write($"self test: {lines.Count - failed} of {lines.Count} checks held, report in {path}");
 
-        // Program returns Environment.ExitCode; the Exit handler carries the same code through
-        // the application's own shutdown.
+        // Program returns the code that app.Run gives back, which the Exit handler sets through
+        // the application's own shutdown; Environment.ExitCode holds the same code.
         var code = failed == 0 ? 0 : 1;
         Environment.ExitCode = code;
         Application.Current.Exit += (_, e) => e.ApplicationExitCode = code;

@@ -96,15 +96,15 @@ internal static class Form
     }
 
     /// <summary>
-    /// Eleven swatches, one firm choice; empty means "use the Windows accent",
-    /// offered as a gradient dot ahead of the swatches.
+    /// Eleven swatches, one firm choice; null or empty means "use the Windows accent",
+    /// offered as a gradient dot ahead of the swatches, which reports null.
     /// </summary>
     public static readonly string[] Swatches = ["#4CC2FF", "#60CDFF", "#7A7CFF", "#B98CFF", "#FF6AC8", "#FF8A65", "#FFB547", "#FFD95A", "#7EE081", "#3DD6B5", "#E6E6E6"];
 
-    public static WrapPanel Colours(string? selected, Action<string> changed, string? automatic = "Windows accent")
+    public static WrapPanel Colours(string? selected, Action<string?> changed, string? automatic = "Windows accent")
     {
         // Every dot is kept with its value, so Select can repaint all the borders on each click.
-        var dots = new List<(Border Dot, string Value)>();
+        var dots = new List<(Border Dot, string? Value)>();
         var panel = new WrapPanel { MaxWidth = 460, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         void Select(string? value)
         {
@@ -115,7 +115,7 @@ internal static class Form
                 dot.BorderBrush = string.Equals(dotValue, value, StringComparison.OrdinalIgnoreCase)
                     ? SystemColors.HighlightBrush : Brushes.Transparent;
         }
-        Border Add(Brush fill, string value, string tip)
+        Border Add(Brush fill, string? value, string tip)
         {
             // The inner disc fits the ring: 30 minus 2.5 of border on each side is 25, and minus 2
             // of margin on each side is 21, so a corner radius of 11 keeps it round.
@@ -134,10 +134,11 @@ internal static class Form
         // Passing null for automatic leaves out the gradient accent dot, so only the fixed
         // swatches are offered.
         if (automatic is not null)
-            Add(new LinearGradientBrush(Color.FromRgb(0x4C, 0xC2, 0xFF), Color.FromRgb(0xB9, 0x8C, 0xFF), 45), null!, automatic);
+            Add(new LinearGradientBrush(Color.FromRgb(0x4C, 0xC2, 0xFF), Color.FromRgb(0xB9, 0x8C, 0xFF), 45), null, automatic);
         // Each swatch's hex string serves as both its reported value and its tooltip.
         foreach (var hex in Swatches) Add(new SolidColorBrush(Look.ParseColor(hex)!.Value), hex, hex);
-        Select(selected);
+        // An empty selection highlights the accent dot, as null does.
+        Select(string.IsNullOrEmpty(selected) ? null : selected);
         return panel;
     }
 

@@ -247,7 +247,7 @@ internal sealed class GalleryWindow : WpfWindow
         tile.MouseEnter += (_, _) => tile.SetResourceReference(WpfBorder.BackgroundProperty, "GlassCardHover");
         tile.MouseLeave += (_, _) => tile.SetResourceReference(WpfBorder.BackgroundProperty, "GlassCard");
 
-        // Press state for this tile alone, shared by the three handlers below. down is the press
+        // Press state for this tile alone, shared by the four handlers below. down is the press
         // point in window coordinates and is null when no press is in progress.
         WpfPoint? down = null;
         bool dragging = false;
@@ -265,6 +265,14 @@ internal sealed class GalleryWindow : WpfWindow
                 dragging = true;
                 WpfMouse.OverrideCursor = WpfCursors.Cross;
             }
+        };
+        // Capture lost without a release (edit mode ends, another window takes focus) ends the
+        // press and gives the cursor back, and adds nothing.
+        tile.LostMouseCapture += (_, _) =>
+        {
+            if (down is null) return;
+            down = null;
+            WpfMouse.OverrideCursor = null;
         };
         tile.MouseLeftButtonUp += (_, _) =>
         {

@@ -134,9 +134,14 @@ internal static class GlassWindow
         var glow = Glow();
         Apply(window, glow);
         var host = new Grid();
-        // The glow goes in first so children added to the grid later draw above it; setting
-        // Content replaces whatever the window held before.
+        // The glow goes in first so children added to the grid later draw above it; whatever the
+        // window held before moves into the grid above the glow.
         host.Children.Add(glow);
+        if (window.Content is UIElement content)
+        {
+            window.Content = null;
+            host.Children.Add(content);
+        }
         window.Content = host;
         return host;
     }

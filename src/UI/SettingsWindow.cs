@@ -516,12 +516,16 @@ sealed class SettingsWindow : Window
         var results = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
         var status = new TextBlock { Style = (Style)FindResource("Hint") };
 
+        // Counts the searches started, so only the newest one shows its answer.
+        var searches = 0;
         // The method is async void so the handlers can call it. An exception escaping it would
         // reach the dispatcher unhandled, so every failure is caught below and shown in the status
         // line.
         async void Search()
         {
-            // Old results go before the search starts, so a slow search never shows stale choices.
+            // Old results go before the search starts, and a search that a newer one has overtaken
+            // shows nothing, so a slow search never shows stale choices.
+            var mine = ++searches;
             results.Children.Clear();
             status.Text = "Searching…";
             try
@@ -529,6 +533,7 @@ sealed class SettingsWindow : Window
                 // The text is passed exactly as typed, so the case of an empty box is left to
                 // Places.SearchAsync.
                 var found = await Places.SearchAsync(search.Text);
+                if (mine != searches) return;
                 status.Text = found.Count == 0 ? "Nothing found. Try the town's name only." : "";
                 foreach (var place in found)
                 {
@@ -552,7 +557,7 @@ sealed class SettingsWindow : Window
             }
             catch (System.Exception e)
             {
-                status.Text = "Couldn't search: " + e.Message;
+                if (mine == searches) status.Text = "Couldn't search: " + e.Message;
             }
         }
         search_btn.Click += (_, _) => Search();
