@@ -159,8 +159,10 @@ public sealed class WaterWidget : Widget
 
     private void Undo()
     {
-        // After a rollover there is nothing to undo, and the count never goes below zero.
-        if (RollOver() || _day.Glasses <= 0) return;
+        // After a rollover the new day is shown and there is nothing to undo, and the count never
+        // goes below zero.
+        if (RollOver()) Show(animate: false);
+        if (_day.Glasses <= 0) return;
         _day.Glasses--;
         Context.SaveData(_day, "data");
         Show(animate: true);
@@ -205,6 +207,8 @@ public sealed class WaterWidget : Widget
         _glass.Marks = goal is <= 16 ? goal : 0;
         _glass.SetLevel(fraction, animate);
         _glass.Reached = reached;
+        // A new goal can change the marks while the level stays, so the glass is drawn again.
+        _glass.InvalidateVisual();
     }
 
     private void Minute()
@@ -274,8 +278,8 @@ public sealed class WaterWidget : Widget
         public Brush? MarkBrush { get => (Brush?)GetValue(MarkBrushProperty); set => SetValue(MarkBrushProperty, value); }
 
         /// <summary>
-        /// Plain properties that do not trigger a redraw on their own. Show sets Marks before
-        /// SetLevel, whose change of Level repaints.
+        /// Plain properties that do not trigger a redraw on their own. Show sets them, then asks
+        /// for a redraw.
         /// </summary>
         public int Marks { get; set; }
         public bool Reached { get; set; }
