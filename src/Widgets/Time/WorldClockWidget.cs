@@ -85,8 +85,8 @@ public sealed class WorldClockWidget : Widget
         foreach (var raw in Context.Get("cities", DefaultCities).Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
         {
             var split = raw.IndexOf('=');
-            var label = split > 0 ? raw[..split].Trim() : raw.Trim();
-            var id = (split > 0 ? raw[(split + 1)..] : raw).Trim();
+            var label = split >= 0 ? raw[..split].Trim() : raw.Trim();
+            var id = (split >= 0 ? raw[(split + 1)..] : raw).Trim();
             // A line with nothing on one side of '=', such as "Paris =", is skipped and gets no
             // row.
             if (label.Length == 0 || id.Length == 0) continue;

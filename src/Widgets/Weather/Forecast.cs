@@ -106,8 +106,9 @@ public sealed class ForecastWidget : WeatherWidgetBase
 
             // One hour column per 30 pixels of width, kept between 3 and 12. At 380 wide, 380/30 =
             // 12.67 truncates to 12; at 200 wide it gives 6; anything under 120 wide gives 3. Days
-            // mode always uses 7 as its comparison key.
-            var hourCount = days ? 7 : Math.Clamp((int)(ActualWidth / 30), 3, 12);
+            // mode uses 7 as its comparison key with the rain column and 6 without it, so crossing
+            // 250 pixels wide rebuilds.
+            var hourCount = days ? (ActualWidth >= 250 ? 7 : 6) : Math.Clamp((int)(ActualWidth / 30), 3, 12);
             // The current view is kept only when its count matches, something is shown, and its
             // kind matches the setting. Switching from a 7-column hourly view to Days still
             // rebuilds, because the kind differs even though the counts match.
