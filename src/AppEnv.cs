@@ -46,15 +46,15 @@ internal static class AppEnv
         (Environment.ProcessPath ?? "").Contains(@"\bin\", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Empty with no override, so installed copies keep their normal named objects.</summary>
-    private static readonly string Tag = TestData == null ? ""
+    private static readonly string _tag = TestData == null ? ""
         : "." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(TestData.ToLowerInvariant())))[..12];
 
     /// <summary>
     /// The Local\ prefix puts the mutex in the logon session's namespace, so other sessions each
     /// get their own first instance.
     /// </summary>
-    public static readonly string MutexName = @"Local\NestDock.SingleInstance" + Tag;
-    public static readonly string PipeName = "NestDock.Commands." + Environment.UserName + Tag;
+    public static readonly string MutexName = @"Local\NestDock.SingleInstance" + _tag;
+    public static readonly string PipeName = "NestDock.Commands." + Environment.UserName + _tag;
 
     public static string Version
         => typeof(AppEnv).Assembly.GetName().Version?.ToString(3) ?? "0.1.0";
