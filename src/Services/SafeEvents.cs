@@ -26,11 +26,11 @@ namespace NestDock.Services;
 public static class SafeEvents
 {
     /// <summary>When each distinct failure was last logged: one line per distinct failure per minute.</summary>
-    private static readonly Dictionary<string, DateTime> LastLogged = new();
+    private static readonly Dictionary<string, DateTime> _lastLogged = new();
 
     /// <summary>Raises a non-typed event (`EventHandler`, `Action`, `MouseButtonEventHandler`): every
     /// subscriber runs, in subscription order, each isolated from the others' exceptions.</summary>
-    public static void Raise(System.Delegate? d, params object?[] args)
+    public static void Raise(Delegate? d, params object?[] args)
     {
         if (d == null) return;
         foreach (var handler in d.GetInvocationList())
@@ -42,8 +42,7 @@ public static class SafeEvents
             {
                 // A handler's `Invoke` wraps whatever it threw in `TargetInvocationException`;
                 // the explanation that matters is the real one.
-                var ex0 = ex is TargetInvocationException { InnerException: { } inner } ? inner : ex;
-                Report(handler, ex0);
+                Report(handler, ex is TargetInvocationException { InnerException: { } inner } ? inner : ex);
             }
         }
     }
@@ -70,7 +69,7 @@ public static class SafeEvents
         }
     }
 
-    private static void Report(System.Delegate handler, Exception e)
+    private static void Report(Delegate handler, Exception e)
     {
         var name = "event handler " + handler.Method.DeclaringType?.Name + "." + handler.Method.Name;
         // Distinct failures a minute: same handler, same exception type — a fresh exception type
@@ -80,11 +79,11 @@ public static class SafeEvents
         // repeats in the next 59 seconds, then logs again after a full minute. An
         // InvalidOperationException from the same handler logs at once because its key is
         // different.
-        lock (LastLogged)
+        lock (_lastLogged)
         {
             var now = DateTime.UtcNow;
-            if (LastLogged.TryGetValue(key, out var last) && now - last < TimeSpan.FromMinutes(1)) return;
-            LastLogged[key] = now;
+            if (_lastLogged.TryGetValue(key, out var last) && now - last < TimeSpan.FromMinutes(1)) return;
+            _lastLogged[key] = now;
         }
         // The log write happens outside the lock, so a slow log never holds up other reports.
         Log.Write(name, e);
