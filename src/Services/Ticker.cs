@@ -42,14 +42,14 @@ public static class Ticker
         // with the tick before.
         _timer = new DispatcherTimer(DispatcherPriority.Normal)
         {
-            Interval = System.TimeSpan.FromMilliseconds(1000 - DateTime.Now.Millisecond + 15)
+            Interval = TimeSpan.FromMilliseconds(1000 - DateTime.Now.Millisecond + 15)
         };
         _timer.Tick += (_, _) =>
         {
             var now = DateTime.Now;
             // Example: a tick handled at 10:15:07.040 sets 975 ms and aims at 10:15:08.015, so
             // late ticks never add up to drift.
-            _timer.Interval = System.TimeSpan.FromMilliseconds(1000 - now.Millisecond + 15);
+            _timer.Interval = TimeSpan.FromMilliseconds(1000 - now.Millisecond + 15);
             SafeEvents.Raise(_second);
             // Because _lastMinute starts at -1, the first tick always raises Minute. After that it
             // is raised once each time the minute number changes.
