@@ -5,7 +5,7 @@
  * remove accessors never run their checks at the same time. Refresh cuts a wait short through the
  * _wake semaphore. Latest, UpdatedAt and LastError are written by the loop and read by handlers
  * after the notification. SharedHttp holds the single HttpClient used here and by the place
- * search.
+ * search, the favicon fetch and the licence's revocation list.
  */
 using System;
 using System.Net.Http;
@@ -110,9 +110,9 @@ public static class SharedHttp
 {
     private static HttpClient Create()
     {
-        var c = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-        c.DefaultRequestHeaders.UserAgent.ParseAdd("NestDock/" + AppEnv.Version);
-        return c;
+        var client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        client.DefaultRequestHeaders.UserAgent.ParseAdd("NestDock/" + AppEnv.Version);
+        return client;
     }
     public static readonly HttpClient Client = Create();
 }
