@@ -5,7 +5,8 @@
  * ConfigStore.Json. It writes through a temp file and a move, then calls Prune, which uses List to
  * keep only this computer's newest Keep files. List reads just each file's header, while Load
  * reads a whole backup for StageData to write out. IsDataFileName filters data file names both
- * when backing up and when staging.
+ * when backing up and when staging. The file also holds the layout's widget entry, WidgetModel,
+ * with its WidgetStyle and the WidgetPlace taken from it.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -82,15 +83,14 @@ public static class Backups
     public static readonly HashSet<string> PrivateKinds = new(StringComparer.OrdinalIgnoreCase) { "clipboard" };
 
     /// <summary>The "&lt;widget id&gt;.&lt;thing&gt;.json" files a widget keeps outside its own
-    /// settings - and only those, since the folder also holds the layout and each widget's
-    /// settings, which travel in the backup's own parts. Both parts are ASCII letters or digits.</summary>
+    /// settings, which travel in the layout. Both parts are ASCII letters or digits.</summary>
     public static bool IsDataFileName(string name)
     {
         // Splits on every dot, so a name needs exactly two. "abc123.notes.json" passes.
         // "abc123.json", "a.b.c.json", names with dashes or separators, and ".JSON" all fail,
         // because the comparison is case-sensitive.
-        string[] p = name.Split('.');
-        return p.Length == 3 && p[2] == "json" && p[0].Length > 0 && p[1].Length > 0 && p[0].All(char.IsAsciiLetterOrDigit) && p[1].All(char.IsAsciiLetterOrDigit);
+        string[] parts = name.Split('.');
+        return parts.Length == 3 && parts[2] == "json" && parts[0].Length > 0 && parts[1].Length > 0 && parts[0].All(char.IsAsciiLetterOrDigit) && parts[1].All(char.IsAsciiLetterOrDigit);
     }
 
     /// <summary>The backup's name in the folder, with the instant to the second: two backups
@@ -349,7 +349,7 @@ public sealed class WidgetModel
     /// </summary>
     public string Id { get; set; } = Guid.NewGuid().ToString("N")[..10];
     public string Kind { get; set; } = "";
-    /// <summary>Which monitor the widget goes on, by its Windows device name. Empty means
+    /// <summary>Which monitor the widget goes on, by its <see cref="MonitorInfo.Key"/>. Empty means
     /// "wherever the primary one is".</summary>
     public string Monitor { get; set; } = "";
     public double X { get; set; }
