@@ -1,5 +1,5 @@
 /*
- * Builds every themed visual piece of the menu in code, with static factory methods that return
+ * Builds every themed visual piece of the widgets in code, with static factory methods that return
  * ready-made WPF elements and a small progress-bar class. Colors and font sizes are attached as
  * dynamic resource references by key, either on the element or through template setters, so a
  * change to a theme resource reaches elements that already exist. Buttons and the toggle get
@@ -17,13 +17,13 @@ using System.Windows.Media;
 namespace NestDock.Widgets;
 
 /// <summary>
-/// Widget building blocks. Every visual piece in the menu (buttons, tiles, fields, the check, the bar, the scroll bar)
+/// Widget building blocks. Every visual piece in the widgets (buttons, tiles, fields, the check, the bar, the scroll bar)
 /// is a single code path here, built out of dynamic resources, so a theme edit reaches every screen without any
 /// widget holding a hardcoded color or size.
 /// </summary>
 public static class Ui
 {
-    /// <summary>The glyph font behind every icon in the menu.</summary>
+    /// <summary>The glyph font behind every icon in the widgets.</summary>
     public const string GlyphFont = "Segoe Fluent Icons, Segoe MDL2 Assets";
 
     /// <summary>
@@ -50,7 +50,7 @@ public static class Ui
         return block;
     }
 
-    /// <summary>An icon glyph, the shared icon language of the menu.</summary>
+    /// <summary>An icon glyph, the shared icon language of the widgets.</summary>
     public static TextBlock Glyph(string glyph, double size = 16, string brush = "Text")
     {
         // Glyph size is a fixed number rather than a resource token. Only the color follows the
