@@ -4,7 +4,7 @@
  * preview and install requests run alone and exit. Otherwise the named mutex chooses the path: a
  * later copy forwards its arguments over the command pipe or asks about setup, and the first copy
  * starts the log, the WPF application, the widget host and the command listener, and runs the
- * dispatcher until shutdown. nativeNote carries text from the native step until the log exists.
+ * dispatcher until shutdown. _nativeNote carries text from the native step until the log exists.
  */
 using System.Runtime.InteropServices;
 using NestDock.Shell;
@@ -23,7 +23,7 @@ internal static class Program
     /// <summary>
     /// Set before logging starts and written to the log only once this process holds the mutex.
     /// </summary>
-    private static string nativeNote = "";
+    private static string _nativeNote = "";
 
     /// <summary>For single-file builds without embedded native libraries: loads the
     /// runtime's *_cor3.dll libraries from its native search directories in the
@@ -82,7 +82,7 @@ internal static class Program
         {
             // The note keeps the reason for the log. A failure in the Temp fallback is not caught
             // here and ends startup.
-            nativeNote = $"native libraries: {dir} unusable ({ex.Message}), using Temp. ";
+            _nativeNote = $"native libraries: {dir} unusable ({ex.Message}), using Temp. ";
             dir = Path.Combine(Path.GetTempPath(), "NestDock-native");
             files = Core.NativeLibraries.Unpack(libs, dir, version);
         }
@@ -104,7 +104,7 @@ internal static class Program
 
         // Example: dir "C:\Data\native" and version "a1b2c3d4e5f6" give
         // "C:\Data\native\a1b2c3d4e5f6". The parenthesis lists the loaded names.
-        nativeNote += $"native libraries loaded from {Path.Combine(dir, version)} " +
+        _nativeNote += $"native libraries loaded from {Path.Combine(dir, version)} " +
                       $"({string.Join(", ", handles.Keys)})";
 
         // Clear the leftover Temp\.net\NestDock folder in the background.
@@ -213,7 +213,7 @@ internal static class Program
 
         Directory.CreateDirectory(AppEnv.DataFolder);
         Log.Start(AppEnv.DataFolder);
-        if (nativeNote.Length > 0) Log.Write(nativeNote);
+        if (_nativeNote.Length > 0) Log.Write(_nativeNote);
         Log.Write($"NestDock {AppEnv.Version} starting ({string.Join(' ', args)})" +
                   (AppEnv.Sandbox ? " [sandbox]" : ""));
 
