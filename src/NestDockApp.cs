@@ -1106,7 +1106,7 @@ internal sealed class NestDockApp : IWidgetHost
             Width = 0,
             Height = 0,
             WindowStyle = 0,
-            ExtendedWindowStyle = 0x80,                 // WS_EX_TOOLWINDOW
+            ExtendedWindowStyle = Native.WS_EX_TOOLWINDOW,
         };
         // MessageProc sees every message sent to this window.
         _messages = new HwndSource(parameters);
