@@ -266,16 +266,16 @@ internal static class Desktop
         var j = 0u;
         while (true)
         {
-            var adap = new Native.DISPLAY_DEVICE { cb = Marshal.SizeOf<Native.DISPLAY_DEVICE>() };
+            var display = new Native.DISPLAY_DEVICE { cb = Marshal.SizeOf<Native.DISPLAY_DEVICE>() };
             // The index j walks the devices on the adapter until the call fails, which ends the
             // loop.
-            if (!Native.EnumDisplayDevices(device, j, ref adap, GetDeviceInterfaceName)) break;
-            if (!string.IsNullOrEmpty(adap.DeviceID))
+            if (!Native.EnumDisplayDevices(device, j, ref display, GetDeviceInterfaceName)) break;
+            if (!string.IsNullOrEmpty(display.DeviceID))
             {
-                if ((adap.StateFlags & Native.DISPLAY_DEVICE_ATTACHED_TO_DESKTOP) != 0)
-                    return adap.DeviceID;
+                if ((display.StateFlags & Native.DISPLAY_DEVICE_ATTACHED_TO_DESKTOP) != 0)
+                    return display.DeviceID;
                 // Only the first device with an id is kept as the fallback.
-                if (fallback.Length == 0) fallback = adap.DeviceID;
+                if (fallback.Length == 0) fallback = display.DeviceID;
             }
             j++;
         }
