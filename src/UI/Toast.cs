@@ -8,34 +8,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WpfBackdropAnimationTimeline = System.Windows.Media.Animation.DoubleAnimation;
-using WpfBackdropVisual = System.Windows.Media.Visual;
-using WpfBorder = System.Windows.Controls.Border;
 using WpfButton = System.Windows.Controls.Button;
 using WpfColor = System.Windows.Media.Color;
 using WpfCursors = System.Windows.Input.Cursors;
-using WpfDuration = System.Windows.Duration;
-using WpfEventArgs = System.Windows.RoutedEventArgs;
+using WpfDoubleAnimation = System.Windows.Media.Animation.DoubleAnimation;
 using WpfFontFamily = System.Windows.Media.FontFamily;
-using WpfGradientStop = System.Windows.Media.GradientStop;
 using WpfGrid = System.Windows.Controls.Grid;
-using WpfGridLength = System.Windows.GridLength;
-using WpfHwndSource = System.Windows.Interop.HwndSource;
-using WpfImage = System.Windows.Controls.Image;
-using WpfImageSource = System.Windows.Media.ImageSource;
-using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using WpfPoint = System.Windows.Point;
-using WpfRadialGradientBrush = System.Windows.Media.RadialGradientBrush;
-using WpfSize = System.Windows.Size;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WpfSystemParameters = System.Windows.SystemParameters;
-using WpfSystemSounds = System.Media.SystemSounds;
 using WpfTextBlock = System.Windows.Controls.TextBlock;
-using WpfTimeSpan = System.TimeSpan;
 using WpfVerticalAlignment = System.Windows.VerticalAlignment;
 using WpfWindowInteropHelper = System.Windows.Interop.WindowInteropHelper;
-using WpfRenderCapability = System.Windows.Media.RenderCapability;
 using NestDock.Shell;
 
 namespace NestDock.UI;
@@ -59,7 +41,7 @@ internal sealed class Toast : System.Windows.Window
         toast.Closed += (_, _) => { Open.Remove(toast); Restack(); };
         // Window's instance Show, not a recursive call of this static method.
         toast.Show();
-        WpfSystemSounds.Asterisk.Play();
+        System.Media.SystemSounds.Asterisk.Play();
     }
 
     private static void Restack()
@@ -153,14 +135,14 @@ internal sealed class Toast : System.Windows.Window
             // Placed on Loaded, after layout has sized it to its content, then faded from
             // transparent to opaque over 220 ms.
             PlaceIt();
-            BeginAnimation(OpacityProperty, new WpfBackdropAnimationTimeline(0, 1, WpfTimeSpan.FromMilliseconds(220)));
+            BeginAnimation(OpacityProperty, new WpfDoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)));
         };
 
         // Lasts 12 seconds, or 40 when there is an action to take. On each tick the card closes
         // unless the pointer is over it, in which case the timer runs a full interval again.
         var timer = new System.Windows.Threading.DispatcherTimer
         {
-            Interval = WpfTimeSpan.FromSeconds(action is null ? 12 : 40),
+            Interval = TimeSpan.FromSeconds(action is null ? 12 : 40),
         };
         timer.Tick += (_, _) => { timer.Stop(); if (!IsMouseOver) Close(); else timer.Start(); };
         timer.Start();
