@@ -512,7 +512,7 @@ sealed class SettingsWindow : Window
         // Shows "Not set" until a place has been chosen.
         var current = new TextBlock { Text = s.Place ?? "Not set", FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
         var search = new TextBox { Width = 220, Margin = new Thickness(0, 0, 8, 0) };
-        var search_btn = new Button { Content = "Search" };
+        var searchButton = new Button { Content = "Search" };
         var results = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
         var status = new TextBlock { Style = (Style)FindResource("Hint") };
 
@@ -560,12 +560,12 @@ sealed class SettingsWindow : Window
                 if (mine == searches) status.Text = "Couldn't search: " + e.Message;
             }
         }
-        search_btn.Click += (_, _) => Search();
+        searchButton.Click += (_, _) => Search();
         search.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) Search(); };
 
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(search);
-        row.Children.Add(search_btn);
+        row.Children.Add(searchButton);
         var body = new StackPanel();
         body.Children.Add(row);
         body.Children.Add(status);

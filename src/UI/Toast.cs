@@ -78,14 +78,14 @@ internal sealed class Toast : System.Windows.Window
             Foreground = new WpfSolidColorBrush(WpfColor.FromRgb(76, 194, 255)),
         });
 
-        var text_stack = new System.Windows.Controls.StackPanel();
-        text_stack.Children.Add(new WpfTextBlock
+        var textStack = new System.Windows.Controls.StackPanel();
+        textStack.Children.Add(new WpfTextBlock
         {
             Text = title, FontSize = 14, FontWeight = System.Windows.FontWeights.SemiBold,
             TextWrapping = System.Windows.TextWrapping.Wrap,
             Style = (System.Windows.Style)FindResource("Heading"),
         });
-        text_stack.Children.Add(new WpfTextBlock
+        textStack.Children.Add(new WpfTextBlock
         {
             Text = text, FontSize = 12.5,
             TextWrapping = System.Windows.TextWrapping.Wrap,
@@ -105,10 +105,10 @@ internal sealed class Toast : System.Windows.Window
             // Close runs first, so the card is removed and the others restacked before the action
             // runs.
             btn.Click += (_, _) => { Close(); action(); };
-            text_stack.Children.Add(btn);
+            textStack.Children.Add(btn);
         }
-        WpfGrid.SetColumn(text_stack, 1);
-        grid.Children.Add(text_stack);
+        WpfGrid.SetColumn(textStack, 1);
+        grid.Children.Add(textStack);
 
         var close = new WpfButton
         {
