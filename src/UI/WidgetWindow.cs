@@ -20,8 +20,6 @@ using NestDock.Core;
 using NestDock.Shell;
 using WpfBrush = System.Windows.Media.Brush;
 using WpfColor = System.Windows.Media.Color;
-using WpfImage = System.Windows.Controls.Image;
-using WpfStack = System.Windows.Controls.StackPanel;
 using WpfPoint = System.Windows.Point;
 using NestDock.Widgets;
 
@@ -431,7 +429,7 @@ internal sealed class WidgetWindow : Window
             Effect = new DropShadowEffect { BlurRadius = 6, ShadowDepth = 0, Opacity = 0.9 }
         };
         _overlay.Children.Add(label);
-        var tools = new WpfStack { Orientation = System.Windows.Controls.Orientation.Horizontal,
+        var tools = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
             VerticalAlignment = System.Windows.VerticalAlignment.Top, Margin = new Thickness(0, 6, 6, 0) };
         // Each tool calls straight into the app; the overlay holds no state of its own for them.
