@@ -151,7 +151,7 @@ internal sealed class WidgetWindow : Window
         Native.DwmExtendFrameIntoClientArea(_hwnd, ref m);
         int corner = 1;         // DWMWCP_DONOTROUND
         int noTransitions = 1;
-        Native.DwmSetWindowAttribute(_hwnd, 33, ref corner, sizeof(int));        // DWMWA_WINDOW_CORNER_PREFERENCE
+        Native.DwmSetWindowAttribute(_hwnd, Native.DWMWA_WINDOW_CORNER_PREFERENCE, ref corner, sizeof(int));
         Native.DwmSetWindowAttribute(_hwnd, 3, ref noTransitions, sizeof(int));  // DWMWA_TRANSITIONS_FORCEDISABLED
 
         // Placement runs last because it needs _hwnd and the z-order hook installed above.
@@ -698,7 +698,7 @@ internal sealed class WidgetWindow : Window
                     }
                 }
                 break;
-            case 0x02E0: // WM_DPICHANGED
+            case Native.WM_DPICHANGED:
                 // The display's scale changed: lay the widget out again.
                 if (_drag == DragMode.None) Dispatcher.BeginInvoke(Place);
                 break;
