@@ -85,12 +85,12 @@ internal sealed class EditBackdrop : Window
             // The extended styles are added to the existing ones: no-activate keeps clicks from
             // taking focus, and tool-window keeps the window off the taskbar and task switcher.
             var h = new WindowInteropHelper(this).Handle;
-            NestDock.Shell.Native.SetWindowLongPtr(h, NestDock.Shell.Native.GWL_EXSTYLE,
-                (nint)(NestDock.Shell.Native.GetWindowLongPtr(h, NestDock.Shell.Native.GWL_EXSTYLE) | NestDock.Shell.Native.WS_EX_NOACTIVATE | NestDock.Shell.Native.WS_EX_TOOLWINDOW));
+            Native.SetWindowLongPtr(h, Native.GWL_EXSTYLE,
+                Native.GetWindowLongPtr(h, Native.GWL_EXSTYLE) | Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW);
             var r = monitor.Bounds;
             // Moves the window onto the monitor's bounds natively, replacing the off-screen
             // placeholder set in the constructor.
-            NestDock.Shell.Native.SetWindowPos(h, NestDock.Shell.Native.HWND_TOPMOST, r.X, r.Y, r.Width, r.Height, NestDock.Shell.Native.SWP_NOACTIVATE);
+            Native.SetWindowPos(h, Native.HWND_TOPMOST, r.X, r.Y, r.Width, r.Height, Native.SWP_NOACTIVATE);
         };
 
         Loaded += (_, _) => BeginAnimation(OpacityProperty,
