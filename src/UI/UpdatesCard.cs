@@ -28,7 +28,7 @@ internal static class UpdatesCard
             finally { check.IsEnabled = true; }
         };
 
-        var sub = new DockPanel { Margin = new System.Windows.Thickness(0, 4, 0, 0) };
+        var sub = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
         var cb = Form.Toggle(owner, s.AutoUpdateCheck, v => { s.AutoUpdateCheck = v; app.SaveConfig(); });
         // The dock side is set before the toggle is added, so the toggle sits at the right and the
         // label added after it fills the remaining width.
