@@ -71,7 +71,7 @@ internal static class Updater
 
         var manifest = JsonSerializer.Deserialize<Manifest>(payload, Json)
             ?? throw new InvalidDataException("The update manifest is empty.");
-        var v = System.Version.Parse(manifest.Version);
+        var v = Version.Parse(manifest.Version);
         // Three parts always, since the notifications show Version.ToString(3).
         var version = new Version(v.Major, v.Minor, Math.Max(v.Build, 0));
         if (version <= current)
