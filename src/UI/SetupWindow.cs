@@ -446,8 +446,8 @@ sealed class SetupWindow : Window
          Close();
       };
       // In update modes a one-shot 1.8 s timer raises Click on Finish, so the app relaunches and
-      // the window closes with no input; Click only runs the handler and doesn't close the window
-      // through Closing, so _busy, already false here, doesn't matter.
+      // the window closes with no input; the handler's Close still passes through Closing, where
+      // _busy is already false.
       if (update && !_still)
       {
          // Nobody wants to acknowledge a replacement: confirm, then carry on.
@@ -570,7 +570,7 @@ sealed class SetupWindow : Window
    {
       // Each capture builds its own still window, runs the setUp action to reach the wanted page,
       // and always closes the window afterwards.
-      void Draw(string name, Mode mode, System.Action<SetupWindow> setUp)
+      void Draw(string name, Mode mode, Action<SetupWindow> setUp)
       {
          var win = new SetupWindow(mode, null, still: true)
          {
