@@ -18,7 +18,7 @@ public static class Favicons
     /// Hosts that differ only in letter case share one entry. Started is the time the load began,
     /// which decides when a miss becomes old enough to retry.
     /// </summary>
-    static readonly Dictionary<string, (Task<BitmapSource?> Task, DateTime Started)> cache = new(StringComparer.OrdinalIgnoreCase);
+    static readonly Dictionary<string, (Task<BitmapSource?> Task, DateTime Started)> Cache = new(StringComparer.OrdinalIgnoreCase);
 
     // no page lookup, on purpose: following every link to its <head> is a real crawl, slow on what
     // is often the only connection, and one markup quirk away from a CPU spike. Most sites publish
@@ -27,16 +27,16 @@ public static class Favicons
     {
         if (string.IsNullOrWhiteSpace(host))
             return Task.FromResult<BitmapSource?>(null);
-        lock (cache)
+        lock (Cache)
         {
             // a load in flight or a found icon is shared; a miss is tried again after ten minutes
-            if (cache.TryGetValue(host, out var held)
+            if (Cache.TryGetValue(host, out var held)
                 && (!held.Task.IsCompleted || held.Task.Result is not null || DateTime.Now - held.Started < TimeSpan.FromMinutes(10)))
                 return held.Task;
             // Task.Run moves the synchronous decoding work off the caller's thread, so a UI caller
             // is not held up.
             var load = Task.Run(() => LoadAsync(host));
-            cache[host] = (load, DateTime.Now);
+            Cache[host] = (load, DateTime.Now);
             return load;
         }
     }
