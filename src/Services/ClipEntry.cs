@@ -21,7 +21,7 @@ public sealed class ClipEntry
     public string Hash { get; init; } = "";
 
     public string Text { get; init; } = "";   // Text / Code
-    public BitmapSource? Thumb { get; init; } // Image and Files; display only
+    public BitmapSource? Thumb { get; init; } // Image; display only
     public int Width { get; init; }           // Size for Image display.
     public int Height { get; init; }
     /// <summary>

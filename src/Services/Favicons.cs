@@ -11,7 +11,7 @@ using System.Windows.Media.Imaging;
 
 namespace NestDock.Services;
 
-/// <summary>Site icons for Actions. Downloaded once per host, then held quietly — no columns.</summary>
+/// <summary>Site icons for Quick links. Downloaded once per host, then held in memory only.</summary>
 public static class Favicons
 {
     /// <summary>

@@ -120,8 +120,8 @@ public static class ShellIcons
     private sealed record Job(string Key, string Path, int Px, bool ImageFile, Action<BitmapSource?> Done, Dispatcher Ui);
 
     /// <summary>
-    /// Classic glyphs are bitmap files (tool.png, menu.png, …), not shell icons — full
-    /// square artwork, so it is centre-cropped rather than interpreted.
+    /// Picture files, such as a Steam game's library art, are not shell icons — full
+    /// artwork, so it is centre-cropped to a square rather than interpreted.
     /// </summary>
     private static BitmapSource? LoadPicture(string path, int px)
     {
