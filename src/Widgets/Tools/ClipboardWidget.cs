@@ -201,10 +201,10 @@ public sealed class ClipboardWidget : Widget
     private void Save()
     {
         // Pinned text is always written. A pinned image is written only when its PNG exists and is
-        // at most 4 << 20 = 4,194,304 bytes, so larger pins stay pinned only until restart. The
-        // whole list replaces "data" on each save.
+        // at most MaxPinnedImageBytes, 4,194,304 bytes, so larger pins stay pinned only until
+        // restart. The whole list replaces "data" on each save.
         var pins = ClipboardService.Shared.Items
-            .Where(e => e.Pinned && (e.Kind == ClipKind.Text || (e.FullPng is { Length: <= 4 << 20 })))
+            .Where(e => e.Pinned && (e.Kind == ClipKind.Text || (e.FullPng is { Length: <= ClipboardService.MaxPinnedImageBytes })))
             .Select(e => e.Kind == ClipKind.Text
                 ? new PinnedClip { Text = e.Text, Time = e.Time }
                 : new PinnedClip { ImageBase64 = Convert.ToBase64String(e.FullPng!), Time = e.Time })
