@@ -30,7 +30,7 @@ namespace NestDock.Widgets.Tools;
 [Widget("shelf", "Launcher shelf", "Launch & tools",
     Glyph = "\uE74C", Description = "Pin apps, folders, files and games, and open them with a click.",
     Width = 340, Height = 150, MinWidth = 160, MinHeight = 100, Order = 1)]
-public sealed class ShelfWidget : global::NestDock.Widgets.Widget
+public sealed class ShelfWidget : Widget
 {
     private readonly Grid _root;
     private readonly WrapPanel _wrap;
@@ -184,9 +184,9 @@ public sealed class ShelfWidget : global::NestDock.Widgets.Widget
         {
             // The corner radius scales with the icon: a 36-pixel Medium icon gets 7.2-pixel
             // corners, a 26-pixel Small one 5.2.
-            var rr = iconSize * 0.2;
+            var radius = iconSize * 0.2;
             picture.Clip = new System.Windows.Media.RectangleGeometry(
-                new System.Windows.Rect(0, 0, iconSize, iconSize), rr, rr);
+                new System.Windows.Rect(0, 0, iconSize, iconSize), radius, radius);
         }
 
         // The glyph shows until a real icon arrives, or for good if none does; it is 70% of the
@@ -202,7 +202,7 @@ public sealed class ShelfWidget : global::NestDock.Widgets.Widget
 
         // A custom icon counts only when it is set and the file still exists; otherwise the tile
         // falls back to the target's own icon.
-        var showing = item.Icon is { Length: > 0 } custom && File.Exists(item.Icon) ? item.Icon : null;
+        var showing = item.Icon is { Length: > 0 } && File.Exists(item.Icon) ? item.Icon : null;
         var prefersPicture = showing is not null && IsPicture(showing);
         // Steam items have no file target to pull an icon from, so without a custom icon they
         // request nothing and keep the glyph.
@@ -368,8 +368,8 @@ public sealed class ShelfWidget : global::NestDock.Widgets.Widget
             {
                 // Trailing separators are trimmed so "C:\Games\" is named "Games"; when the
                 // trimmed name is still empty, the full path becomes the label.
-                var foldName = Path.GetFileName(path.TrimEnd('\\', '/'));
-                return new ShelfItem { Target = path, Name = foldName.Length > 0 ? foldName : path };
+                var folderName = Path.GetFileName(path.TrimEnd('\\', '/'));
+                return new ShelfItem { Target = path, Name = folderName.Length > 0 ? folderName : path };
             }
             if (File.Exists(path))
                 return new ShelfItem { Target = path, Name = Path.GetFileNameWithoutExtension(path) };
