@@ -37,7 +37,7 @@ public static class ShellIcons
     /// Shared by the calling thread (Peek, Request) and the worker. Only non-null bitmaps are
     /// stored, so a failed path is tried again on its next request.
     /// </summary>
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, BitmapSource?>
+    private static readonly ConcurrentDictionary<string, BitmapSource?>
         Cache = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
@@ -106,12 +106,11 @@ public static class ShellIcons
                 catch (Exception ex) { Log.Write("icon " + job.Path, ex); }
                 if (src != null) Cache[job.Key] = src;
             }
-            var result = src;
             // BeginInvoke returns at once, so a slow callback never stalls the worker.
             job.Ui.BeginInvoke(() =>
             {
                 // A throwing callback is logged here instead of escaping into the dispatcher.
-                try { job.Done(result); }
+                try { job.Done(src); }
                 catch (Exception ex) { Log.Write("icon callback", ex); }
             });
         }
