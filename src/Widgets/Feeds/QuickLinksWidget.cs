@@ -11,14 +11,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using NestDock.Core;
 using NestDock.Services;
-using MediaBrush = System.Windows.Media.Brush;
 
 namespace NestDock.Widgets.Feeds;
 
@@ -55,7 +52,7 @@ public sealed class QuickLinksWidget : Widget
     private QuickLinksData _data = new();
 
     // size/labels
-    private double _tileWidth = 90, _icon = 34, _tileHeight = 74, _tileMin = 80;
+    private double _tileWidth = 90, _iconSize = 34, _tileHeight = 74, _tileMin = 80;
     /// <summary>
     /// Read together with the size in ApplyMetrics because hiding names also shrinks the tile
     /// heights; _tileWidth is set only by Resize.
@@ -110,7 +107,7 @@ public sealed class QuickLinksWidget : Widget
         // Example: Medium with names shown gives a 34 icon in a 74-high tile with an 80 minimum
         // width; hiding names drops the height to 52 and leaves the width rule alone.
         _labels = Context.GetBool("labels", true);
-        (_icon, _tileHeight, _tileMin) = Context.Get("size", "Medium") switch
+        (_iconSize, _tileHeight, _tileMin) = Context.Get("size", "Medium") switch
         {
             "Small" => (26.0, _labels ? 62.0 : 44.0, 64.0),
             "Large" => (52.0, _labels ? 104.0 : 76.0, 104.0),
@@ -154,11 +151,11 @@ public sealed class QuickLinksWidget : Widget
         // the letter.
         var title = link.Title.Length > 0 ? link.Title : host;
 
-        var icon = new Grid { Width = _icon, Height = _icon, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
-        icon.Children.Add(Letter(title, _icon));
+        var icon = new Grid { Width = _iconSize, Height = _iconSize, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+        icon.Children.Add(Letter(title, _iconSize));
         // Not awaited: the letter stays visible until LoadIcon replaces it, or for good if no
         // favicon comes back.
-        LoadIcon(icon, host, _icon);
+        LoadIcon(icon, host, _iconSize);
 
         var column = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
         column.Children.Add(icon);
@@ -199,16 +196,16 @@ public sealed class QuickLinksWidget : Widget
     /// <summary>A tile that opens the add panel. Faint rather than accented, so it is not mistaken for a link.</summary>
     private FrameworkElement MakeAddTile()
     {
-        var icon = new Grid { Width = _icon, Height = _icon, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+        var icon = new Grid { Width = _iconSize, Height = _iconSize, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
         var ring = new Border
         {
-            CornerRadius = new CornerRadius(_icon / 2), BorderThickness = new Thickness(1.5),
+            CornerRadius = new CornerRadius(_iconSize / 2), BorderThickness = new Thickness(1.5),
             Opacity = 0.7,
         };
         ring.SetResourceReference(Border.BorderBrushProperty, "Faint");
         icon.Children.Add(ring);
         // The glyph scales from 14 at the Medium icon size of 34, about 21.4 at Large.
-        icon.Children.Add(Ui.Glyph("\uE710", 14 * _icon / 34, "SubText"));
+        icon.Children.Add(Ui.Glyph("\uE710", 14 * _iconSize / 34, "SubText"));
 
         var column = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
         column.Children.Add(icon);
@@ -311,7 +308,7 @@ public sealed class QuickLinksWidget : Widget
 
         // Return in the address box commits, Return in the name box moves on to the address, and
         // Escape in either cancels.
-        _url.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) Commit(); };
+        _url.KeyDown += (_, e) => { if (e.Key == Key.Return) Commit(); };
         foreach (var field in new[] { _title, _url }) field.KeyDown += (_, e) => { if (e.Key == Key.Escape) HideAdd(); };
         _title.KeyDown += (_, e) => { if (e.Key == Key.Return) _url.Focus(); };
     }
