@@ -6,10 +6,7 @@
  * The weather records at the end are plain data holders.
  */
 using System.IO;
-using System.Net.Http;
-using System.Text.Json;
 using Microsoft.Win32;
-using Windows.Media.Control;
 
 namespace NestDock.Services;
 
