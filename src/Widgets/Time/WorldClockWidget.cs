@@ -176,9 +176,9 @@ public sealed class WorldClockWidget : Widget
 
             // In that city, 06:00 through 17:59 counts as day and shows a sun in the "Warn" brush.
             // Any other hour shows a moon in "Accent".
-            var day_ = there.Hour is >= 6 and < 18;
-            row.Glyph.Text = day_ ? Glyph.Sun : Glyph.Moon;
-            row.Glyph.SetResourceReference(TextBlock.ForegroundProperty, day_ ? "Warn" : "Accent");
+            var isDay = there.Hour is >= 6 and < 18;
+            row.Glyph.Text = isDay ? Glyph.Sun : Glyph.Moon;
+            row.Glyph.SetResourceReference(TextBlock.ForegroundProperty, isDay ? "Warn" : "Accent");
         }
     }
 }
