@@ -129,7 +129,7 @@ public sealed class WorldClockWidget : Widget
         names.Children.Add(row.Sub);
         Grid.SetColumn(names, 1);
 
-        row.Time = Ui.Text("", "FontTitle", "Text", FontWeights.SemiBold, tabular: true)!;
+        row.Time = Ui.Text("", "FontTitle", "Text", FontWeights.SemiBold, tabular: true);
         row.Time.TextTrimming = TextTrimming.None;
         row.Time.VerticalAlignment = VerticalAlignment.Center;
         row.Time.Margin = new Thickness(8, 0, 0, 0);
@@ -139,7 +139,7 @@ public sealed class WorldClockWidget : Widget
         grid.Children.Add(names);
         grid.Children.Add(row.Time);
 
-        var tile = Ui.Tile(grid, 10, new Thickness(10, 6, 10, 6))!;
+        var tile = Ui.Tile(grid, 10, new Thickness(10, 6, 10, 6));
         tile.Margin = new Thickness(0, 0, 0, 4);
         return tile;
     }
