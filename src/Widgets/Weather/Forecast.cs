@@ -108,18 +108,18 @@ public sealed class ForecastWidget : WeatherWidgetBase
             // 12.67 truncates to 12; at 200 wide it gives 6; anything under 120 wide gives 3. Days
             // mode uses 7 as its comparison key with the rain column and 6 without it, so crossing
             // 250 pixels wide rebuilds.
-            var hourCount = days ? (ActualWidth >= 250 ? 7 : 6) : Math.Clamp((int)(ActualWidth / 30), 3, 12);
+            var columns = days ? (ActualWidth >= 250 ? 7 : 6) : Math.Clamp((int)(ActualWidth / 30), 3, 12);
             // The current view is kept only when its count matches, something is shown, and its
             // kind matches the setting. Switching from a 7-column hourly view to Days still
             // rebuilds, because the kind differs even though the counts match.
-            if (hourCount == _builtColumns && _view.Content != null && (_view.Content is DaysView) == days)
+            if (columns == _builtColumns && _view.Content != null && (_view.Content is DaysView) == days)
                 return;
 
-            _builtColumns = hourCount;
+            _builtColumns = columns;
             // The rain column in DaysView is shown only when the widget is at least 250 pixels
             // wide.
             _view.Content = days ? new DaysView(_data, Context.App.Use24Hour, ActualWidth >= 250)
-                                 : BuildHours(_data, hourCount);
+                                 : BuildHours(_data, columns);
         }
         catch (Exception ex)
         {
@@ -361,7 +361,7 @@ public sealed class HourCurve : Canvas
     /// <summary>
     /// One dot and one label holder per value, at the same index as _values.
     /// </summary>
-    private readonly List<(Ellipse dot, Grid label)> _points = [];
+    private readonly List<(Ellipse dot, Grid holder)> _points = [];
 
     public HourCurve(IReadOnlyList<double> values, IReadOnlyList<string> labels)
     {
@@ -533,10 +533,10 @@ public sealed class WeatherIcon : Viewbox
         // The holder is as large as the glyph, so offsetting it by half the size centers the glyph
         // on (cx, cy).
         var holder = new Grid { Width = size, Height = size };
-        var h = Ui.Glyph(glyph, size, brush);
-        h.HorizontalAlignment = HorizontalAlignment.Center;
-        h.VerticalAlignment = VerticalAlignment.Center;
-        holder.Children.Add(h);
+        var block = Ui.Glyph(glyph, size, brush);
+        block.HorizontalAlignment = HorizontalAlignment.Center;
+        block.VerticalAlignment = VerticalAlignment.Center;
+        holder.Children.Add(block);
         Canvas.SetLeft(holder, cx - size / 2);
         Canvas.SetTop(holder, cy - size / 2);
         _canvas.Children.Add(holder);
