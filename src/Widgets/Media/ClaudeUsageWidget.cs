@@ -15,7 +15,7 @@ using NestDock.Services;
 
 namespace NestDock.Widgets.Media
 {
-    /// Claude Code usage — today plus the current five hour window.
+    /// <summary>Claude Code usage — today plus the current five hour window.</summary>
     [Widget("claude-usage", "Claude Code usage", "Media & reminders", Glyph = "\uE9D9",
             Description = "Tokens used in Claude Code today and in the last 5 hours.",
             Width = 320, Height = 230, MinWidth = 260, MinHeight = 180, Order = 5)]
@@ -114,11 +114,9 @@ namespace NestDock.Widgets.Media
             tiles.Children.Add(windowTile);
 
             // Models, today.
-            var modelsHead = Ui.Text("Today by model", "FontSmall", TextRole.SubText, FontWeights.SemiBold);
-            modelsHead.Margin = new Thickness(2, 0, 0, 4);
-            var modelsScroll = Ui.Scroll(_models);
-            _modelsHead = modelsHead;
-            _modelsScroll = modelsScroll;
+            _modelsHead = Ui.Text("Today by model", "FontSmall", TextRole.SubText, FontWeights.SemiBold);
+            _modelsHead.Margin = new Thickness(2, 0, 0, 4);
+            _modelsScroll = Ui.Scroll(_models);
 
             // Three auto rows for the header, tiles and model caption; the last, star-sized row
             // gives the scrolling model list whatever height remains.
@@ -129,10 +127,10 @@ namespace NestDock.Widgets.Media
             _content.Children.Add(head);
             Grid.SetRow(tiles, 1);
             _content.Children.Add(tiles);
-            Grid.SetRow(modelsHead, 2);
-            _content.Children.Add(modelsHead);
-            Grid.SetRow(modelsScroll, 3);
-            _content.Children.Add(modelsScroll);
+            Grid.SetRow(_modelsHead, 2);
+            _content.Children.Add(_modelsHead);
+            Grid.SetRow(_modelsScroll, 3);
+            _content.Children.Add(_modelsScroll);
 
             var msg = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             var msgGlyph = Ui.Glyph("\uE9D9", 30, TextRole.Faint); msgGlyph.HorizontalAlignment = HorizontalAlignment.Center;
