@@ -161,7 +161,7 @@ public sealed class BreaksWidget : Widget
         new("standEvery", "Stand up every (minutes)", FieldKind.Number, "60") { Min = 5, Max = 240 }
     ];
 
-    public override IEnumerable<(string Label, Action Invoke)>? MenuItems =>
+    public override IEnumerable<(string Label, Action Invoke)> MenuItems =>
         [("Snooze all 30 min", Snooze)];
 
     public override void Start()
