@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 namespace NestDock.Services;
 
-// How long since the keyboard or mouse was last used — system-wide, not just over this window.
+/// <summary>How long since the keyboard or mouse was last used — system-wide, not just over this window.</summary>
 public static class BreakIdle
 {
     [StructLayout(LayoutKind.Sequential)]
