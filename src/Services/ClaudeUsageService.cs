@@ -46,8 +46,8 @@ public sealed class ClaudeUsageService : PolledService<ClaudeUsage>
     /// <summary>
     /// Uses the real clock; Scan also takes an explicit root and time.
     /// </summary>
-    protected override Task<ClaudeUsage> FetchAsync(CancellationToken cancel) =>
-        Task.Run(() => Scan(Root, DateTime.Now, cancel), cancel);
+    protected override Task<ClaudeUsage?> FetchAsync(CancellationToken cancel) =>
+        Task.Run<ClaudeUsage?>(() => Scan(Root, DateTime.Now, cancel), cancel);
 
     public ClaudeUsageService() { }
 
