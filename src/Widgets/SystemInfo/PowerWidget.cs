@@ -20,7 +20,7 @@ namespace NestDock.Widgets.SystemInfo;
 //
 // Restart, shut down and sign out need a confirmation: the first click flips
 // that button to "Confirm?" with a red ring. A second click within four
-// seconds runs it, unless it comes sooner than MinimimConfirmMilliseconds.
+// seconds runs it, unless it comes sooner than MinimumConfirmMilliseconds.
 [Widget("power", "Power", "System", Glyph = "\uE7E8", Description = "Lock, sleep, restart, shut down or sign out.", Width = 300, Height = 110, MinWidth = 170, MinHeight = 70, Order = 4)]
 public sealed class PowerWidget : Widget
 {
@@ -71,7 +71,7 @@ public sealed class PowerWidget : Widget
     /// </summary>
     private long _armedAt;
 
-    private const int MinimimConfirmMilliseconds = 600;
+    private const int MinimumConfirmMilliseconds = 600;
     private readonly DispatcherTimer _reset = new() { Interval = TimeSpan.FromSeconds(4) };
 
     private const string ConfirmGlyph = "\uE73E";
@@ -175,7 +175,7 @@ public sealed class PowerWidget : Widget
         if (_armed == item.Key)
         {
             // Too soon after arming: ignore it and keep the confirmation open.
-            if (Environment.TickCount64 - _armedAt < MinimimConfirmMilliseconds) return;
+            if (Environment.TickCount64 - _armedAt < MinimumConfirmMilliseconds) return;
 
             Disarm();
             item.Run();
