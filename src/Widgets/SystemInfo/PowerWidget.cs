@@ -120,8 +120,7 @@ public sealed class PowerWidget : Widget
         foreach (var item in shown)
         {
             var circle = new RoundButton(item.Glyph, 48) { ToolTip = item.Label };
-            var captured = item;
-            circle.Click += (_, _) => Clicked(captured);
+            circle.Click += (_, _) => Clicked(item);
 
             var caption = Ui.Text(item.Label, "FontSmall", "SubText");
             caption.HorizontalAlignment = HorizontalAlignment.Center;
