@@ -31,7 +31,7 @@ public sealed class DrivesWidget : Widget
 
     public DrivesWidget()
     {
-        _scroll = Ui.Scroll(_list)!;
+        _scroll = Ui.Scroll(_list);
         // The list stays hidden until OnUpdated has a snapshot with at least one drive.
         _scroll.Visibility = Visibility.Collapsed;
         _host.Children.Add(_scroll);
@@ -94,12 +94,12 @@ public sealed class DrivesWidget : Widget
         // always means "Bad", even when the threshold is set as high as 99%.
         var tone = fill > 0.95 ? "Bad" : fill >= warn ? "Warn" : "Accent";
 
-        var name = Ui.Text(string.IsNullOrWhiteSpace(d.Label) ? "Local Disk" : d.Label, "FontBody", "Text", FontWeights.SemiBold)!;
-        var letter = Ui.Text(d.Letter, "FontBody", "SubText")!;
+        var name = Ui.Text(string.IsNullOrWhiteSpace(d.Label) ? "Local Disk" : d.Label, "FontBody", "Text", FontWeights.SemiBold);
+        var letter = Ui.Text(d.Letter, "FontBody", "SubText");
         letter.Margin = new Thickness(6, 0, 0, 0);
         // The percentage keeps the muted "SubText" brush while the drive is normal. In the warn
         // and bad states it uses the tone name itself as the brush key.
-        var pct = Ui.Text(SysFormat.Percent(fill * 100), "FontSmall", tone == "Accent" ? "SubText" : tone, FontWeights.SemiBold)!;
+        var pct = Ui.Text(SysFormat.Percent(fill * 100), "FontSmall", tone == "Accent" ? "SubText" : tone, FontWeights.SemiBold);
 
         var header = new Grid();
         header.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
@@ -127,7 +127,7 @@ public sealed class DrivesWidget : Widget
         stack.Children.Add(bar);
         if (mode != "Hidden") stack.Children.Add(info);
 
-        var card = Ui.Tile(stack, 10, new Thickness(11, 8, 11, 8), hover: true)!;
+        var card = Ui.Tile(stack, 10, new Thickness(11, 8, 11, 8), hover: true);
         card.Margin = new Thickness(0, 0, 0, 6);
         card.Cursor = Cursors.Hand;
         card.ToolTip = "Open " + d.Letter + " in Explorer";

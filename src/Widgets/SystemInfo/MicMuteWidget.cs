@@ -29,7 +29,7 @@ namespace NestDock.Widgets.SystemInfo;
 public sealed class MicMuteWidget : Widget
 {
     private readonly RoundButton _button = new(Glyph.MicOn, 100);
-    private readonly TextBlock _name = Ui.Text("", "FontSmall", "SubText")!;
+    private readonly TextBlock _name = Ui.Text("", "FontSmall", "SubText");
     /// <summary>
     /// Null means the state is unknown or no device is present.
     /// </summary>
