@@ -54,7 +54,7 @@ public sealed class MixerWidget : Widget
     /// Stays null until a read with an endpoint has been applied, and SettingsChanged uses that as
     /// its gate.
     /// </summary>
-    private EndpointState _lastMaster;
+    private EndpointState? _lastMaster;
 
     /// <summary>Volume is set on every slider move, and each set is a cross-process COM call
     /// that takes tens of milliseconds. Applying them from inside ValueChanged queued one per
@@ -263,9 +263,9 @@ public sealed class MixerWidget : Widget
 
     /// <summary>The last read, so settings can re-apply without another trip to the audio
     /// service.</summary>
-    private List<AudioSession> _lastSessions;
+    private List<AudioSession>? _lastSessions;
 
-    private void Apply(EndpointState master, List<AudioSession> sessions)
+    private void Apply(EndpointState? master, List<AudioSession>? sessions)
     {
         _lastMaster = master;
         _lastSessions = sessions;
