@@ -92,7 +92,7 @@ internal static class AppInfo
             bmp.Freeze();
             return bmp;
         }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.Runtime.InteropServices.COMException)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or COMException)
         { /* no icon content on that handle: the session keeps the fallback glyph */ return null; }
         finally { SysNative.DestroyIcon(info.Icon); }
     }

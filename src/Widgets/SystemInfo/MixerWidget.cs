@@ -90,7 +90,7 @@ public sealed class MixerWidget : Widget
                 if (_running) return;
                 _running = true;
             }
-            System.Threading.Tasks.Task.Run(() =>
+            Task.Run(() =>
             {
                 while (true)
                 {
@@ -421,8 +421,8 @@ public sealed class MixerWidget : Widget
             // With no icon, a glyph is used, with a different one for system sounds.
             UIElement glyph = icon == null
                 ? Ui.Glyph(IsSystem ? "\uE767" : "\uE774", 15, "SubText")
-                : new System.Windows.Controls.Image { Source = icon, Width = 20, Height = 20, SnapsToDevicePixels = true };
-            if (glyph is System.Windows.Controls.Image picture)
+                : new Image { Source = icon, Width = 20, Height = 20, SnapsToDevicePixels = true };
+            if (glyph is Image picture)
                 RenderOptions.SetBitmapScalingMode(picture, BitmapScalingMode.HighQuality);
             ((FrameworkElement)glyph).HorizontalAlignment = HorizontalAlignment.Center;
             ((FrameworkElement)glyph).VerticalAlignment = VerticalAlignment.Center;
