@@ -9,10 +9,10 @@ namespace NestDock.Services;
 
 /// <summary>What is playing, as one consistent snapshot.
 ///
-/// Only the things the island shows and drives live here: title, artist, the
-/// transport state, and where in the track we are. Lyrics and the rest are not
-/// the island's concern and carrying them would make every property change
-/// update twice.
+/// Only the things the now-playing widget shows and drives live here: title,
+/// artist, the transport state, and where in the track we are. Lyrics and the
+/// rest are not the widget's concern and carrying them would make every property
+/// change update twice.
 ///
 /// The position is the one field that needs care: SMTC reports it only on
 /// events and after a seek, so showing it raw makes the bar stutter and stall.
@@ -25,7 +25,7 @@ public sealed record MediaInfo
     public string Artist { get; init; } = "";
     public string Album { get; init; } = "";
     /// <summary>The player that owns the session, by its short name. Only used
-    /// to label the source of playback in the island, never to dispatch.</summary>
+    /// to label the source of playback in the widget, never to dispatch.</summary>
     public string Source { get; init; } = "";
 
     public bool Playing { get; init; }
