@@ -59,10 +59,10 @@ public sealed class DrivesWidget : Widget
 
         _list.Children.Clear();
 
-        // When none of the chosen letters is present, every drive is shown.
-        var wanted = Context.Get("letters", "").Where(char.IsLetter).Select(char.ToUpperInvariant).ToHashSet();
         // Any non-letter text is ignored, so "c, d: e" yields C, D and E. Duplicate letters
         // collapse in the set.
+        var wanted = Context.Get("letters", "").Where(char.IsLetter).Select(char.ToUpperInvariant).ToHashSet();
+        // When none of the chosen letters is present, every drive is shown.
         if (wanted.Count > 0 && !drives.Any(d => Matches(d, wanted))) wanted.Clear();
 
         // The setting is a percentage: the default 85 becomes a threshold of 0.85 used fraction.
