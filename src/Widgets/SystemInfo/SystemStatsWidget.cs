@@ -32,7 +32,7 @@ public sealed partial class SystemStatsWidget : Widget
         foreach (var row in new[] { _cpu, _ram, _gpu, _down, _up }) _rows.Children.Add(row.Root);
         // Fill leaves Maximum untouched when it is given no minimum scale, so the zero set here
         // stays for both network charts.
-        _down.Spark.Maximum = _up.Spark.Maximum = 0; // network follows current traffic: the widest bar is full
+        _down.Spark.Maximum = _up.Spark.Maximum = 0; // network follows current traffic: the peak reaches the top
         Content = _rows;
     }
 
