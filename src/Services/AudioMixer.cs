@@ -1,3 +1,7 @@
+/*
+ * The readings CoreAudio hands to the volume mixer and mic mute widgets: a default endpoint's
+ * name, volume and mute, and one audio session's program, state, volume and mute.
+ */
 namespace NestDock.Services;
 
 /// <summary>One endpoint's volume + mute.</summary>
